@@ -1,7 +1,7 @@
 using System.Text.Json.Nodes;
 using Solsavik.Core;
 
-namespace Solsavik.App;
+namespace Solsavik.Core;
 
 /// <summary>
 /// Callbacks the command menu uses to reach the host UI; defaults are no-ops so unset actions are

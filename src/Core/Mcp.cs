@@ -8,6 +8,11 @@ using System.Text.Json.Nodes;
 
 namespace Solsavik.Core;
 
+public sealed record McpToolInfo(string Name, string Description, JsonObject Schema);
+public class McpException(string message) : Exception(message);
+/// <summary>Queda da ligação (processo morreu, sessão expirou): quem chama reconecta e refaz.</summary>
+public sealed class McpDisconnectedException(string message) : McpException(message);
+
 /// <summary>
 /// MCP por stdio: o servidor roda como processo filho e troca mensagens JSON-RPC, uma por linha.
 /// </summary>
