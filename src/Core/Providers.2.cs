@@ -214,6 +214,7 @@ namespace Solsavik.Core
                     if (d.NoKey || attempt >= MaxAttempts - 1) throw new HttpRequestException($"Não consegui conectar em {url}: {ex.Message}" + (d.NoKey ? $"\n\nAbra o {d.Name.Replace(" (local)", "")} e deixe o servidor rodando (no LM Studio: aba Developer → Start Server)." : ""), ex);
                     delay = TimeSpan.FromSeconds(1.5);
                 }
+                onRetry?.Invoke($"O provedor não respondeu bem; nova tentativa ({attempt + 2}/{MaxAttempts}) em {Math.Min(delay.TotalSeconds, 6):0.#} s…");
                 await Task.Delay(delay < TimeSpan.FromSeconds(6) ? delay : TimeSpan.FromSeconds(6), ct);
             }
         }
