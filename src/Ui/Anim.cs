@@ -34,6 +34,37 @@ public static class Anim
         el.BeginAnimation(UIElement.OpacityProperty, a);
     }
 
+    /// <summary>Como Fade, mas devolve o relógio: Completed pode ser assinado depois do início.</summary>
+    public static AnimationClock FadeTo(UIElement el, double to, int ms)
+    {
+        var clock = A(el.Opacity, to, ms).CreateClock();
+        el.ApplyAnimationClock(UIElement.OpacityProperty, clock);
+        return clock;
+    }
+
+    static readonly Dictionary<FrameworkElement, EventHandler> Moves = new();
+
+    /// <summary>Leva um valor qualquer (ex.: Width) de from a to, quadro a quadro, chamando set.
+    /// Um novo Move no mesmo elemento cancela o anterior.</summary>
+    public static void Move<T>(T el, int ms, Action<T, double> set, double from, double to) where T : FrameworkElement
+    {
+        if (Moves.Remove(el, out var old)) CompositionTarget.Rendering -= old;
+        // An unset Width is NaN; the tween then starts from 0.
+        if (double.IsNaN(from)) from = 0;
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        EventHandler? tick = null;
+        tick = (_, _) =>
+        {
+            double p = Math.Min(sw.Elapsed.TotalMilliseconds / ms, 1);
+            set(el, from + (to - from) * EaseOut.Ease(p));
+            if (p < 1) return;
+            CompositionTarget.Rendering -= tick;
+            Moves.Remove(el);
+        };
+        Moves[el] = tick;
+        CompositionTarget.Rendering += tick;
+    }
+
     /// <summary>Anima opacidade e escala juntas; a Task termina quando a opacidade chega ao fim.</summary>
     public static Task Scale(UIElement el, ScaleTransform st, double fromO, double toO, double fromS, double toS,
         int ms, bool easeIn = false)
