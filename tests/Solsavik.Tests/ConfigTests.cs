@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Solsavik.Tests;
 
+[Collection("config")]
 public class ConfigTests
 {
     static ConfigData Reload() => (ConfigData)typeof(Config).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
