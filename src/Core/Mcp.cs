@@ -442,7 +442,7 @@ public sealed class McpConnection : IDisposable
             }
         // GetValue<bool> throws if "isError" is present but not a boolean.
         bool isError = r?["isError"]?.GetValue<bool>() ?? false;
-        return new ToolResult(Tools_Truncate(sb.ToString()), isError);
+        return new ToolResult(!isError, Tools_Truncate(sb.ToString()));
     }
 
     private static string Tools_Truncate(string s) =>
