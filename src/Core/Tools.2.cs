@@ -91,7 +91,7 @@ public static class Tools
                 timedOut = true;
             }
             // Um processo filho que herdou a saída pode mantê-la aberta; não espera por ele.
-            await Task.WhenAny(pumps, Task.Delay(3000, CancellationToken.None));
+            await Task.WhenAny(pumps, Task.Delay(3000));
             string text; lock (sb) text = sb.ToString().TrimEnd();
             if (timedOut) return new(false, Truncate(text + $"\n[tempo esgotado após {timeoutMs / 1000} s — processo encerrado]"));
             if (p.ExitCode != 0) text += (text.Length > 0 ? "\n" : "") + $"[código de saída: {p.ExitCode}]";
@@ -249,7 +249,7 @@ public static class Tools
                     Directory.CreateDirectory(Path.GetDirectoryName(p)!);
                     var content = a.S("content");
                     File.WriteAllText(p, content, Enc(prev ?? []));
-                    return new(true, $"{(prev == null ? "Arquivo criado" : "Arquivo atualizado")}: {p} ({content.Split('\n').Length} linhas)");
+                    return new(true, $"{(prev == null ? "Arquivo criado" : "Arquivo atualizado")}: {p} ({content.Count(ch => ch == '\n') + (content.Length == 0 || content.EndsWith('\n') ? 0 : 1)} linhas)");
                 }),
             },
             new Tool
@@ -358,14 +358,13 @@ public static class Tools
                     {
                         using var rq = new HttpRequestMessage(HttpMethod.Get, u);
                         rq.Headers.UserAgent.ParseAdd(Browser);
-                        using var r = await Providers.Http.SendAsync(rq, cts.Token);
+                        using var r = await Providers.Http.SendAsync(rq, HttpCompletionOption.ResponseHeadersRead, cts.Token);
                         if (!r.IsSuccessStatusCode) return new(false, $"Erro: HTTP {(int)r.StatusCode} {r.ReasonPhrase} em {url}");
                         var type = r.Content.Headers.ContentType?.MediaType ?? "";
+                        if (!(type.Length == 0 || type.StartsWith("text/") || type.Contains("html") || type.Contains("json") || type.Contains("xml")))
+                            return new(false, $"Erro: conteúdo não textual ({type})");
                         var body = await r.Content.ReadAsStringAsync(cts.Token);
-                        var text = type.Contains("html") || type.Length == 0 && body.TrimStart().StartsWith('<') ? HtmlText(body, url)
-                            : type.StartsWith("text/") || type.Contains("json") || type.Contains("xml") || type.Length == 0 ? body
-                            : null;
-                        if (text == null) return new(false, $"Erro: conteúdo não textual ({type})");
+                        var text = type.Contains("html") || type.Length == 0 && body.TrimStart().StartsWith('<') ? HtmlText(body, url) : body;
                         var max = (int)(a.D("max_chars") ?? 20000);
                         return new(true, text.Length > max ? text[..max] + "\n… [truncado]" : text);
                     }
