@@ -47,7 +47,7 @@ public partial class MainWindow
         });
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         var done = new TextBlock { Foreground = Res("Muted"), FontSize = 12.5, Visibility = Visibility.Collapsed };
-        void Done(string msg) { row.Visibility = Visibility.Collapsed; done.Text = msg; done.Visibility = Visibility.Visible; Scroll(true); }
+        void Done(string msg) { row.Visibility = Visibility.Collapsed; done.Text = msg; done.Visibility = Visibility.Visible; _stick = true; ChatScroll.ScrollToEnd(); }
         // TrySetResult keeps the first choice and ignores later ones. The row is hidden at once,
         // so only one click counts.
         void Choose(ApprovalChoice c) { tcs.TrySetResult(c); Done(c == ApprovalChoice.Deny ? "❌ Negado" : c == ApprovalChoice.AllowSession ? "✅ Permitido nesta sessão" : "✅ Permitido"); }

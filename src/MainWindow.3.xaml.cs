@@ -269,7 +269,7 @@ public partial class MainWindow
     private void AddToChat(FrameworkElement el, bool animate = true, System.Windows.Controls.Panel? target = null)
     {
         (target ?? Target).Children.Add(el);
-        if (animate) Anim.Enter(el, yFrom: 10, toMs: 280);
+        if (animate) Anim.Enter(el, 10, 280);
         // The empty state is updated only when Chat gains its first child.
         if (Chat.Children.Count == 1) UpdateEmpty();
     }

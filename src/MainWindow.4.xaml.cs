@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Solsavik.Core;
-using Solsavik.Core.Config;
 using Solsavik.Ui;
 
 namespace Solsavik;
@@ -507,7 +506,7 @@ public partial class MainWindow : Window
     // ── Slash commands ──────────────────────────────────────────────────────
     List<Cmd> Cmds()
     {
-        string cwd = Settings.Cwd;
+        string cwd = Config.Settings.Cwd;
         // The list is reloaded whenever the working folder changes. An empty result is retried on
         // every call instead of being cached.
         if (cwd != _cmdCacheCwd || _cmdCache.Count == 0)

@@ -157,7 +157,7 @@ public partial class MainWindow : Window
     {
         if (Speech.AvailableProvider() == null)
         {
-            AddNote("Para usar o microfone, conecte a **Groq** (gratuita) ou a **OpenAI** em Provedores — a transcrição usa Whisper.", err: true);
+            AddNote("Para usar o microfone, conecte a **Groq** (gratuita) ou a **OpenAI** em Provedores — a transcrição usa Whisper.");
             return;
         }
         var rec = new MicRecorder();

@@ -130,15 +130,16 @@ public partial class MainWindow : Window
             // Atalhos do composer (sem anexos): !comando → terminal · /cmd → comando · resto → prompt.
             if (_attachments.Count == 0 && text.StartsWith('!'))
             {
-                AddUser(text, commandLine: true);
+                AddUser(text, null, null);
                 await Commands.DirectShell(text[1..].Trim(), Config.Settings.Shell, MakeCtx());
                 return;
             }
             if (_attachments.Count == 0 && text.StartsWith('/'))
             {
                 // Only the echoed line is redacted. TryRun receives the raw text.
-                AddUser(Commands.Redact(text), commandLine: true);
-                // Unrecognised slash commands fall through to the model as an ordinary prompt.
+                AddUser(Commands.Redact(text), null, null);
+                // Input that only looks like a path ("/usr/bin") goes to the model as an ordinary prompt;
+                // an unknown command name gets "Comando desconhecido" from TryRun.
                 if (!await Commands.TryRun(text, MakeCtx()))
                 {
                     await RunPrompt(text);
@@ -161,7 +162,7 @@ public partial class MainWindow : Window
             // This also runs after the early shortcut returns, so every path ends the turn and
             // saves the session.
             FinishAssistant();
-            EndTurn(amend: true);
+            EndTurn();
             SetRunning(false);
             // With _cts null, later MakeCtx and RunMessage calls get an uncancellable token.
             _cts?.Dispose(); _cts = null;
@@ -209,10 +210,10 @@ public partial class MainWindow : Window
     private async Task RunMessage(JsonObject msg)
     {
         var ct = _cts?.Token ?? CancellationToken.None;
-        EndTurn(amend: true);
+        EndTurn();
         // The message is deep-cloned because a JsonNode can belong to only one parent, and the
         // original is still handed to Agent.Run.
-        BeginTurn((JsonObject)msg.DeepClone(), Config.Settings.Model ?? "", restore: true);
+        BeginTurn((JsonObject)msg.DeepClone(), Config.Settings.Model ?? "", animate: true);
         var ev = BuildEvents(ct);
         try
         {
@@ -223,7 +224,7 @@ public partial class MainWindow : Window
         catch (OperationCanceledException) { FinishAssistant(); AddInfo("⏹ Interrompido."); }
         catch (Exception ex) { FinishAssistant(); Log.Error("agente", ex); string em = Providers.Explain(ex.Message); if (msg["images"] != null && (em.Contains("image", StringComparison.OrdinalIgnoreCase) || em.Contains("vision", StringComparison.OrdinalIgnoreCase))) em += "\n\nEste modelo talvez não aceite imagens — escolha um modelo com visão (ex.: GPT-4o, Claude, Gemini)."; AddError(em); }
         FinishAssistant();
-        EndTurn(amend: true);
+        EndTurn();
         UpdateEmpty();
     }
 
@@ -232,7 +233,7 @@ public partial class MainWindow : Window
         OnTurnStart = () => Dispatcher.Invoke(() => { FinishAssistant(); ShowTyping(); RefreshSidebar(); }),
         OnText = d => Dispatcher.Invoke(() => { HideTyping(); FinishThinking(); _cur ??= NewAssistant(true); _cur.Text.Append(d); _cur.Dirty = true; }),
         OnThinking = d => Dispatcher.Invoke(() => { HideTyping(); _think ??= NewThink(); _think.Text.Append(d); _think.Dirty = true; }),
-        OnToolStart = (id, name, summary) => Dispatcher.Invoke(() => { HideTyping(); FinishAssistant(); AddToolCard(id, name, summary, running: true); }),
+        OnToolStart = (id, name, summary) => Dispatcher.Invoke(() => { HideTyping(); FinishAssistant(); AddToolCard(id, name, summary, animate: true); }),
         OnToolResult = (id, ok, output) => Dispatcher.Invoke(() => { if (_cards.TryGetValue(id, out var c)) FinishToolCard(c, ok, output); }),
         OnToolProgress = line => Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {

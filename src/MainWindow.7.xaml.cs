@@ -182,32 +182,6 @@ public partial class MainWindow
 		return false;
 	}
 
-	void StartRename(ListBoxItem item, Session s) {
-		var box = new TextBox{Text = s.Title, FontSize = 13, Padding = new Thickness(6, 3, 6, 3), Margin = new Thickness(0, 0, 4, 0)};
-		var original = item.Content;
-		item.Content = box;
-		void commit(bool save) {
-			var t = box.Text.Trim();
-			// An empty or unchanged title saves nothing and puts the original row back. The
-			// sidebar is refreshed either way.
-			if (save && t.Length > 0 && t != s.Title) { s.Title = t; s.Save(); }
-			else item.Content = original;
-			RefreshSidebar();
-		}
-		box.KeyDown += (_, e) => {
-			switch (e.Key) {
-				case Key.Enter: commit(true); e.Handled = true; break;
-				case Key.Escape: commit(false); e.Handled = true; break;
-			}
-		};
-		// The guard skips a second commit once the row's content has been swapped away from the
-		// box, for example after Esc.
-		box.LostKeyboardFocus += (_, _) => { if (item.Content != box) return; commit(true); };
-		// Focus is deferred to Input priority so the box is already in the tree when it takes
-		// focus and selects its text.
-		Dispatcher.BeginInvoke(() => { box.Focus(); box.SelectAll(); }, System.Windows.Threading.DispatcherPriority.Input);
-	}
-
 	void OpenFromHistory(string id) {
 		if (id == _session.Id) return;
 		var s = Session.Load(id);

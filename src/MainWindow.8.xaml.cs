@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         // first show.
         if (UpdateBtn.Visibility == Visibility.Visible) return; // já visível
         UpdateBtn.Visibility = Visibility.Visible;
-        Solsavik.Ui.Anim.Enter(UpdateBtn, y: -6);
+        Solsavik.Ui.Anim.Enter(UpdateBtn, -6);
         // Anel que expande + some: chama a atenção sem ser barulhento.
         var grow = new DoubleAnimation(0.7, 1.8, TimeSpan.FromSeconds(1.8)) { RepeatBehavior = RepeatBehavior.Forever, EasingFunction = Solsavik.Ui.Anim.EaseOut };
         // One animation object drives both axes, so the ring grows evenly.
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         UpdateOverlay.Visibility = Visibility.Visible;
         UpdateOverlay.Opacity = 0;
         Solsavik.Ui.Anim.Fade(UpdateOverlay, 1, 240);
-        Solsavik.Ui.Anim.Scale(UpdateCard, UpdateCardScale, 0, 1, from: 0.9, to: 1, ms: 360, bounce: false);
+        Solsavik.Ui.Anim.Scale(UpdateCard, UpdateCardScale, 0, 1, fromS: 0.9, toS: 1, ms: 360, easeIn: false);
         // O gato pula devagar enquanto trabalha.
         var jump = new DoubleAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever, Duration = TimeSpan.FromSeconds(1.2) };
         jump.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
@@ -199,7 +199,6 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, ToolCard> _cards = new();
     private bool _sidebarOpen = true;
 
-    private record Attachment(string Name, string? Path, string Size);
     private readonly List<Attachment> _attachments = new();
 
     private readonly List<string> _history = new();
@@ -244,7 +243,7 @@ public partial class MainWindow : Window
 
         Loaded += (_, _) =>
         {
-            Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0, 1, from: 0.96, to: 1, ms: 280, bounce: false);
+            Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0, 1, fromS: 0.96, toS: 1, ms: 280, easeIn: false);
             RestoreLastSession();
             RefreshSidebar();
             // These events can fire off the UI thread, so the handlers are marshalled through the
@@ -375,7 +374,7 @@ public partial class MainWindow : Window
 
     private async void Minimize_Click(object sender, RoutedEventArgs e)
     {
-        await Solsavik.Ui.Anim.Scale(RootBorder, RootScale, RootBorder.Opacity, 0, from: 1, to: 0.94, ms: 150, bounce: true);
+        await Solsavik.Ui.Anim.Scale(RootBorder, RootScale, RootBorder.Opacity, 0, fromS: 1, toS: 0.94, ms: 150, easeIn: true);
         WindowState = WindowState.Minimized;
     }
 
@@ -402,9 +401,9 @@ public partial class MainWindow : Window
             // Coming back from minimized plays a full fade-in. Switching between normal and
             // maximized uses a lighter effect that starts at 0.55 opacity.
             if (_prevState == WindowState.Minimized)
-                Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0, 1, from: 0.94, to: 1, ms: 240, bounce: false);
+                Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0, 1, fromS: 0.94, toS: 1, ms: 240, easeIn: false);
             else if (_prevState != WindowState)
-                Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0.55, 1, from: 0.985, to: 1, ms: 220, bounce: false);
+                Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0.55, 1, fromS: 0.985, toS: 1, ms: 220, easeIn: false);
         }
         _prevState = WindowState;
     }
@@ -425,7 +424,7 @@ public partial class MainWindow : Window
         // straight through.
         Dispatcher.BeginInvoke(new Action(async () =>
         {
-            await Solsavik.Ui.Anim.Scale(RootBorder, RootScale, RootBorder.Opacity, 0, from: 1, to: 0.95, ms: 170, bounce: true);
+            await Solsavik.Ui.Anim.Scale(RootBorder, RootScale, RootBorder.Opacity, 0, fromS: 1, toS: 0.95, ms: 170, easeIn: true);
             _allowClose = true;
             Close();
         }));

@@ -8,41 +8,6 @@ namespace Solsavik
 {
     public partial class MainWindow : Window
     {
-        [StructLayout(LayoutKind.Sequential)]
-        private struct POINT
-        {
-            public int X;
-            public int Y;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct MONITORINFO
-        {
-            public int Size;
-            public RECT Monitor;
-            public RECT Work;
-            public uint Flags;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct RECT
-        {
-            public int Left;
-            public int Top;
-            public int Right;
-            public int Bottom;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct MINMAXINFO
-        {
-            public POINT Reserved;
-            public POINT MaxSize;
-            public POINT MaxPosition;
-            public POINT MinTrackSize;
-            public POINT MaxTrackSize;
-        }
-
         // ══════════════════════════════════════════════════════════════════
         //  CONVERSAS — renomear, buscar, agrupar, excluir
         // ══════════════════════════════════════════════════════════════════

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Solsavik.Core;
-using Solsavik.Core.Config;
 
 namespace Solsavik;
 
@@ -30,30 +29,6 @@ public partial class MainWindow
     CancellationTokenSource? _cts;
     bool _running;
     readonly DispatcherTimer _renderTimer, _toastTimer;
-
-    /// <summary>
-    /// This holds the UI of one assistant turn. A null field means that part hasn't been shown yet
-    /// or has been removed.
-    /// </summary>
-    sealed class TurnView
-    {
-        public StackPanel Content = null!;
-        public AssistantView? Assistant;
-        public ThinkView? Think;
-        public ActivityGroup? Group;
-        public FrameworkElement? Typing;
-    }
-
-    sealed class ActivityGroup
-    {
-        public Border Root = null!;
-        public StackPanel Details = null!;
-        public TextBlock Icon = null!, Label = null!, Chevron = null!;
-        public Border DetailsBox = null!;
-        public DateTime Start = DateTime.Now;
-        public int Steps, Fails;
-        public bool Live, Open;
-    }
 
     TurnView? _turn;
     AssistantView? _cur;
@@ -141,7 +116,7 @@ public partial class MainWindow
         if (live) Solsavik.Ui.Anim.Enter(g.Root, 6, 220);
         // The group opens without animation here, so only clicks play the chevron and enter
         // animations.
-        if (Settings.ShowActivity) SetGroupOpen(g, true, false);
+        if (Config.Settings.ShowActivity) SetGroupOpen(g, true, false);
         return g;
     }
 
@@ -264,17 +239,6 @@ public partial class MainWindow
         _ when name.StartsWith("mcp__") => "\uE703",
         _ => "\uE713",
     };
-
-    sealed class ToolCard
-    {
-        public string Name = "";
-        public Border Root = null!;
-        public Border Body = null!;
-        public TextBlock Status = null!, Chevron = null!;
-        public Solsavik.Ui.SelText Output = null!;
-        public ActivityGroup? Group;
-        public bool Running;
-    }
 
     ToolCard AddToolCard(string id, string name, string summary, bool animate)
     {

@@ -26,7 +26,7 @@ public static class Theme
         (Palettes.GetValueOrDefault(id) ?? Palettes["dark"]).GetValueOrDefault(key) ?? Palettes["dark"][key];
 
     /// <summary>Os temas disponíveis: id · nome · descrição curta.</summary>
-    public static readonly (string id, string name, string desc)[] All =
+    public static readonly (string Id, string Name, string Desc)[] All =
     [
         ("dark", "Preto", "O visual padrão do Solsavik"),
         ("deep", "Preto OLED", "Preto absoluto, ideal para telas OLED"),
