@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         UpdateOverlay.Visibility = Visibility.Visible;
         UpdateOverlay.Opacity = 0;
         Solsavik.Ui.Anim.Fade(UpdateOverlay, 1, 240);
-        Solsavik.Ui.Anim.Scale(UpdateCard, UpdateCardScale, 0, 1, fromS: 0.9, toS: 1, ms: 360, easeIn: false);
+        Solsavik.Ui.Anim.Scale(UpdateCard, UpdateCardScale, 0, 1, 0.9, 1, 360);
         // O gato pula devagar enquanto trabalha.
         var jump = new DoubleAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever, Duration = TimeSpan.FromSeconds(1.2) };
         jump.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
 
         Loaded += (_, _) =>
         {
-            Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0, 1, fromS: 0.96, toS: 1, ms: 280, easeIn: false);
+            Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0, 1, 0.96, 1, 280);
             RestoreLastSession();
             RefreshSidebar();
             // These events can fire off the UI thread, so the handlers are marshalled through the
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
 
     private async void Minimize_Click(object sender, RoutedEventArgs e)
     {
-        await Solsavik.Ui.Anim.Scale(RootBorder, RootScale, RootBorder.Opacity, 0, fromS: 1, toS: 0.94, ms: 150, easeIn: true);
+        await Solsavik.Ui.Anim.Scale(RootBorder, RootScale, RootBorder.Opacity, 0, 1, 0.94, 150, easeIn: true);
         WindowState = WindowState.Minimized;
     }
 
@@ -401,9 +401,9 @@ public partial class MainWindow : Window
             // Coming back from minimized plays a full fade-in. Switching between normal and
             // maximized uses a lighter effect that starts at 0.55 opacity.
             if (_prevState == WindowState.Minimized)
-                Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0, 1, fromS: 0.94, toS: 1, ms: 240, easeIn: false);
+                Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0, 1, 0.94, 1, 240);
             else if (_prevState != WindowState)
-                Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0.55, 1, fromS: 0.985, toS: 1, ms: 220, easeIn: false);
+                Solsavik.Ui.Anim.Scale(RootBorder, RootScale, 0.55, 1, 0.985, 1, 220);
         }
         _prevState = WindowState;
     }
@@ -424,7 +424,7 @@ public partial class MainWindow : Window
         // straight through.
         Dispatcher.BeginInvoke(new Action(async () =>
         {
-            await Solsavik.Ui.Anim.Scale(RootBorder, RootScale, RootBorder.Opacity, 0, fromS: 1, toS: 0.95, ms: 170, easeIn: true);
+            await Solsavik.Ui.Anim.Scale(RootBorder, RootScale, RootBorder.Opacity, 0, 1, 0.95, 170, easeIn: true);
             _allowClose = true;
             Close();
         }));
