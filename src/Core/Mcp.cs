@@ -24,6 +24,7 @@ internal sealed class StdioTransport : IMcpTransport
     private readonly StringBuilder _stderr = new();
     private readonly object _writeLock = new();
     private volatile bool _closed;
+    private readonly Task _errPump;
 
     public StdioTransport(McpServerConfig c, string cwd)
     {
@@ -43,8 +44,7 @@ internal sealed class StdioTransport : IMcpTransport
         };
         foreach (var kv in c.Env) psi.Environment[kv.Key] = kv.Value;
         _p = Process.Start(psi) ?? throw new McpException("não foi possível iniciar o processo");
-        _ = Task.Run(ReadLoop);
-        _ = Task.Run(() => Tools.Pump(_p.StandardError.BaseStream, l =>
+        _errPump = Task.Run(() => Tools.Pump(_p.StandardError.BaseStream, l =>
         {
             if (l == null) return;
             lock (_stderr)
@@ -55,6 +55,7 @@ internal sealed class StdioTransport : IMcpTransport
                 if (_stderr.Length > 6000) _stderr.Remove(0, _stderr.Length - 6000);
             }
         }));
+        _ = Task.Run(ReadLoop);
     }
 
     /// <summary>
@@ -99,6 +100,8 @@ internal sealed class StdioTransport : IMcpTransport
         // Reached on end of stream or any read error: every request still waiting fails at once
         // with the tail of stderr instead of hanging until its timeout.
         _closed = true;
+        // O stderr pode chegar depois do fim do stdout; espera um pouco por ele, que traz o motivo.
+        await Task.WhenAny(_errPump, Task.Delay(1000));
         string diag = Diagnostics;
         foreach (var kv in _pending)
             kv.Value.TrySetException(new McpException("o servidor encerrou" + (diag.Length > 0 ? ": " + Last(diag, 600) : "")));
