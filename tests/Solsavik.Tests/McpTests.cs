@@ -53,6 +53,7 @@ public sealed class McpTests : IDisposable
         Mcp.Save("fs", new McpServerConfig { Command = "node", Args = [Path.Combine(Modules, "server-filesystem", "dist", "index.js"), _dir] });
         Mcp.Save("tudo", new McpServerConfig { Url = StartEverything() });
         Mcp.Save("quebrado", new McpServerConfig { Command = "node", Args = [Path.Combine(_dir, "nao-existe.js")] });
+        Mcp.Save("longe", new McpServerConfig { Url = $"http://127.0.0.1:{Host.FreePort()}/mcp" });
         Mcp.Save("parado", new McpServerConfig { Command = "node", Enabled = false });
         Assert.Contains("\"fs\"", File.ReadAllText(Config.ConfigFile));
 
@@ -64,6 +65,7 @@ public sealed class McpTests : IDisposable
         Assert.Matches(@"- ✅ \*\*tudo\*\* — conectado · \d+ ferramentas", o);
         Assert.Contains("- ❌ **quebrado** — erro\n  `o servidor encerrou: ", o);
         Assert.Contains("Cannot find module", Mcp.Get("quebrado")!.Error);
+        Assert.Contains("- ❌ **longe** — erro\n", o);
         Assert.Contains("- ⏸ **parado** — desativado", o);
 
         var ctx = new ToolCtx { Cwd = _dir, Session = h.Session };
