@@ -52,12 +52,12 @@ public class ToolsTests
         Assert.False((await Run("edit_file", new() { ["path"] = "novo/a.txt", ["old_string"] = "z", ["new_string"] = "w" }, ctx)).Ok);  // absent
         Assert.Equal(2, s.Undo.Count);
 
-        // As /undo does: the last entry first; Prev restores the bytes, a null Prev deletes the created file.
-        foreach (var u in Enumerable.Reverse(s.Undo))
-            if (u.Prev == null) File.Delete(u.File); else File.WriteAllBytes(u.File, u.Prev);
+        // /undo, last entry first: the edit's previous bytes come back, then the created file goes.
+        var cmd = new CmdCtx { Session = s };
+        await Commands.TryRun("/undo", cmd);
+        Assert.Equal("x = 1\r\ny = 1\r\n", File.ReadAllText(file));
+        await Commands.TryRun("/undo", cmd);
         Assert.False(File.Exists(file));
-        Assert.Equal([file, file], s.Undo.Select(u => u.File));
-        Assert.Equal("x = 1\r\ny = 1\r\n", Encoding.UTF8.GetString(s.Undo[1].Prev!));
     }
 
     [Fact]
