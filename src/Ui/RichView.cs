@@ -1,6 +1,4 @@
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace Solsavik.Ui;
 
@@ -10,16 +8,8 @@ public sealed class RichView : RichTextBox
 {
     public RichView()
     {
-        IsReadOnly = true;
+        SelText.Plain(this);
         // Botões, links e tabelas dentro do documento só respondem com isto ligado.
         IsDocumentEnabled = true;
-        IsUndoEnabled = false;
-        BorderThickness = new Thickness(0);
-        Background = Brushes.Transparent;
-        Padding = new Thickness(0);
-        FocusVisualStyle = null;
-        VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
-        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
-        Anim.PassWheelToParent(this);
     }
 }

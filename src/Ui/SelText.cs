@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
 namespace Solsavik.Ui;
@@ -9,17 +10,23 @@ public sealed class SelText : TextBox
 {
     public SelText()
     {
-        IsReadOnly = true;
-        IsUndoEnabled = false;
+        Plain(this);
         TextWrapping = TextWrapping.Wrap;
-        BorderThickness = new Thickness(0);
-        Background = Brushes.Transparent;
-        Padding = new Thickness(0);
-        FocusVisualStyle = null;
         // Segue o tema; quem define Foreground substitui.
         SetResourceReference(ForegroundProperty, "Text");
-        VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
-        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
-        Anim.PassWheelToParent(this);
+    }
+
+    /// <summary>Só leitura, sem moldura nem rolagem própria; a roda do mouse vai para quem está em volta.</summary>
+    internal static void Plain(TextBoxBase box)
+    {
+        box.IsReadOnly = true;
+        box.IsUndoEnabled = false;
+        box.BorderThickness = new Thickness(0);
+        box.Background = Brushes.Transparent;
+        box.Padding = new Thickness(0);
+        box.FocusVisualStyle = null;
+        box.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+        box.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
+        Anim.PassWheelToParent(box);
     }
 }
