@@ -65,9 +65,10 @@ public static class Tools
     {
         var psi = shell == "cmd"
             ? new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe", "/d /s /c \"" + command + "\"")
-            // -EncodedCommand (UTF-16LE em base64) preserva aspas e quebras de linha do script.
-            : new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(
-                "[Console]::OutputEncoding=[Text.Encoding]::UTF8; $ProgressPreference='SilentlyContinue'\n" + command)));
+            // O script vai numa variável de ambiente, intacto (aspas, $, quebras de linha); com -EncodedCommand o PowerShell
+            // escreveria os erros em CLIXML. O exit final dá o código de saída que -Command daria ao script.
+            : new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"[Console]::OutputEncoding=[Text.Encoding]::UTF8; " +
+                "$ProgressPreference='SilentlyContinue'; . ([scriptblock]::Create($env:SOLSAVIK_SCRIPT))\"") { Environment = { ["SOLSAVIK_SCRIPT"] = command + "\nexit [int](-not $?)" } };
         psi.UseShellExecute = false; psi.CreateNoWindow = true;
         psi.RedirectStandardInput = psi.RedirectStandardOutput = psi.RedirectStandardError = true;
         psi.WorkingDirectory = Directory.Exists(cwd) ? cwd : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);

@@ -24,6 +24,11 @@ public class ToolsTests
         Assert.False(r.Ok);
         Assert.Equal("um\ndois 'com' aspas\n[código de saída: 3]", r.Output);
         Assert.Equal(["um\n", "dois 'com' aspas\n"], lines);
+        var fail = await Run("shell", new() { ["command"] = "Get-Content nao-existe.txt" });
+        Assert.False(fail.Ok);
+        Assert.Matches(@"^Get-Content: .*nao-existe\.txt.*\n\[código de saída: 1\]$", fail.Output);
+        Assert.DoesNotContain("CLIXML", fail.Output);
+        Assert.DoesNotContain('\x1b', fail.Output);
 
         var cmd = await Run("shell", new() { ["command"] = "echo oi", ["shell"] = "cmd" });
         Assert.Equal((true, "oi"), (cmd.Ok, cmd.Output));
