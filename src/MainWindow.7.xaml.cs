@@ -154,10 +154,11 @@ public partial class MainWindow
 				e.Handled = true;
 				return;
 			}
+			// Deleting the open conversation starts a new one first, because NewSession saves the
+			// open one; the file is deleted after that. Any other deletion only rebuilds the list.
+			if (s.Id == _session.Id) NewSession();
 			Session.Delete(s.Id);
-			// Deleting the open conversation starts a new one. Any other deletion only rebuilds
-			// the list.
-			if (s.Id == _session.Id) NewSession(); else RefreshSidebar();
+			RefreshSidebar();
 			e.Handled = true;
 		};
 		// renomear direto na linha: título editável, Enter confirma, Esc cancela

@@ -50,9 +50,9 @@ namespace Solsavik
                 else if (e.Key == Key.Escape) { item.Content = original; e.Handled = true; }
             };
             box.LostKeyboardFocus += (_, _) => commit(true);
-            // Focus is deferred through the dispatcher so the new TextBox is in the tree before it
-            // is focused and its text selected.
-            Dispatcher.BeginInvoke(() => { box.Focus(); box.SelectAll(); });
+            // Focus is deferred to Input priority, after layout has put the new TextBox in the tree,
+            // so it can take focus and select its text.
+            Dispatcher.BeginInvoke(() => { box.Focus(); box.SelectAll(); }, System.Windows.Threading.DispatcherPriority.Input);
         }
     }
 }
