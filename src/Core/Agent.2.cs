@@ -19,8 +19,7 @@ public sealed class AgentEvents
 /// <summary>A tool call waiting for the user's permission.</summary>
 public sealed class ApprovalRequest
 {
-    public string Id = "", Tool = "", Kind = "", Summary = "";
-    public JsonObject Args = new();
+    public string Kind = "", Summary = "";
     public bool Dangerous;
 }
 
@@ -99,7 +98,7 @@ public static partial class Agent
                     {
                         var choice = await Ask(ev, new ApprovalRequest
                         {
-                            Id = plan.Id, Tool = plan.Name, Kind = plan.Tool!.Kind, Args = plan.Args, Dangerous = dangerous,
+                            Kind = plan.Tool!.Kind, Dangerous = dangerous,
                             Summary = plan.Summary.Length > 0 ? plan.Summary : plan.Args.ToJsonString(),
                         }, ct);
                         if (choice == ApprovalChoice.Deny)

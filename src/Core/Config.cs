@@ -44,8 +44,8 @@ public static class Config
         }
         d ??= new ConfigData();
         d.Settings ??= new Settings();
-        d.Providers = new(d.Providers ?? new(), StringComparer.Ordinal);
-        d.McpServers = new(d.McpServers ?? new(), StringComparer.Ordinal);
+        d.Providers ??= new();
+        d.McpServers ??= new();
         Normalize(d.Settings);
         foreach (var p in d.Providers.Values)
         {
@@ -109,8 +109,8 @@ public static class Config
 public sealed class ConfigData
 {
     public Settings Settings = new();
-    public Dictionary<string, ProviderConfig> Providers = new(StringComparer.Ordinal);
-    public Dictionary<string, McpServerConfig> McpServers = new(StringComparer.Ordinal);
+    public Dictionary<string, ProviderConfig> Providers = new();
+    public Dictionary<string, McpServerConfig> McpServers = new();
 }
 
 public sealed class Settings
@@ -164,7 +164,6 @@ public sealed class McpServerConfig
     public string Url = "";
     public Dictionary<string, string> Headers = new();
     public bool Enabled = true;
-    public int TimeoutSeconds = 300;
     [JsonIgnore] public bool IsRemote => Url.Trim().Length > 0;
-    [JsonIgnore] public TimeSpan ToolTimeout => TimeSpan.FromSeconds(TimeoutSeconds);
+    [JsonIgnore] public TimeSpan ToolTimeout => TimeSpan.FromMinutes(5);
 }
