@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 
 namespace Solsavik.Tests;
 
@@ -18,10 +16,7 @@ public sealed class FakeProviderFixture : IDisposable
 
     public FakeProviderFixture()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = Host.FreePort();
         var dll = Path.Combine(TestHome.Repo, "stubs", "FakeProvider", "bin", "Debug", "net10.0", "FakeProvider.dll");
         _proc = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, port.ToString() }, RedirectStandardOutput = true, RedirectStandardError = true })!;
         // It prints one line once it listens.

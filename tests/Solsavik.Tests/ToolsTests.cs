@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using Solsavik.Core;
@@ -94,8 +93,7 @@ public class ToolsTests
     [Fact]
     public async Task WebFetchReturnsReadableTextCutToMaxChars()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        var port = Host.FreePort();
         using var http = new HttpListener();
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
         http.Start();
