@@ -79,6 +79,11 @@ public class ToolsTests
 
         Assert.Equal("[linhas 2–2 de 3; use offset/limit para ver o resto]\ndois", (await Run("read_file", new() { ["path"] = "notas.txt", ["offset"] = 2, ["limit"] = 1 }, ctx)).Output);
         Assert.Equal("um\ndois\ntrês", (await Run("read_file", new() { ["path"] = "notas.txt" }, ctx)).Output);
+        // Numbers sent as text keep their dot as the decimal point under a comma-decimal culture.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("pt-BR");
+        try { Assert.Equal("[linhas 2–2 de 3; use offset/limit para ver o resto]\ndois", (await Run("read_file", new() { ["path"] = "notas.txt", ["offset"] = "2.0", ["limit"] = "1.5" }, ctx)).Output); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         Assert.StartsWith("Erro: arquivo binário", (await Run("read_file", new() { ["path"] = "dados.bin" }, ctx)).Output);
         Assert.StartsWith("Erro: arquivo não encontrado", (await Run("read_file", new() { ["path"] = "nada.txt" }, ctx)).Output);
 
