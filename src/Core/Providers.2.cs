@@ -147,7 +147,7 @@ namespace Solsavik.Core
                 var j = JsonNode.Parse(body);
                 // Tries error.message first, then a top-level message, and finally an error that
                 // is just a string. If the body is not JSON, the raw text is kept.
-                var msg = j?["error"]?["message"]?.GetValue<string>() ?? j?["message"]?.ToString() ?? (j?["error"] as JsonValue)?.ToString();
+                var msg = (j?["error"] as JsonObject)?["message"]?.GetValue<string>() ?? j?["message"]?.ToString() ?? (j?["error"] as JsonValue)?.ToString();
                 if (!string.IsNullOrEmpty(msg)) message = msg!;
             }
             catch { }
@@ -497,6 +497,7 @@ namespace Solsavik.Core
             bool inThink = false;
             int inTok = 0, outTok = 0;
             var calls = new List<CallAcc>();
+            var slotOf = new Dictionary<int, int>();
             var lead = new StringBuilder();
             bool leadDone = false;
 
@@ -567,15 +568,17 @@ namespace Solsavik.Core
                         foreach (var tc in tcs)
                         {
                             if (tc is not JsonObject to) continue;
-                            var idx = Int(to["index"]) ?? 0;
+                            var at = Int(to["index"]) ?? 0;
                             var tid = Str(to["id"]);
-                            while (calls.Count <= idx) calls.Add(null);
+                            while (calls.Count <= at) calls.Add(null);
                             // Some providers reuse index 0 for every parallel call and tell them
-                            // apart only by id. A different non-empty id at an occupied index
-                            // therefore opens a new slot at the end rather than merging two calls'
-                            // arguments.
-                            if (calls[idx] != null && !string.IsNullOrEmpty(tid) && calls[idx].Id.Length > 0 && tid != calls[idx].Id)
-                            { idx = calls.Count; calls.Add(null); }
+                            // apart only by id. A delta with a known id goes to that call; a new
+                            // id at an occupied index opens a new slot at the end rather than
+                            // merging two calls' arguments; a delta with no id goes to the last
+                            // call opened from its index.
+                            var idx = string.IsNullOrEmpty(tid) ? slotOf.GetValueOrDefault(at, at) : calls.FindIndex(k => k?.Id == tid);
+                            if (idx < 0) { idx = at; if (calls[idx] != null && calls[idx].Id.Length > 0) { idx = calls.Count; calls.Add(null); } }
+                            slotOf[at] = idx;
                             var acc = calls[idx] ?? (calls[idx] = new CallAcc { Id = tid ?? "" });
                             if (!string.IsNullOrEmpty(tid) && acc.Id.Length == 0) acc.Id = tid;
                             if (to["extra_content"] is JsonObject extra) acc.Extra = extra.DeepClone();

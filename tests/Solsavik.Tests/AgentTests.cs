@@ -135,4 +135,30 @@ public class AgentTests(FakeProviderFixture fx) : IClassFixture<FakeProviderFixt
         var calls = session.Messages.Where(m => m["tool_calls"] is JsonArray).SelectMany(m => m["tool_calls"]!.AsArray()).Select(c => c!["id"]!.ToString());
         Assert.All(calls, id => Assert.Contains(Session.Load(session.Id)!.Messages, m => m["tool_call_id"]?.ToString() == id));
     }
+
+    [Fact]
+    public async Task ParallelCallsSharingIndexZero_KeepTheirOwnArguments()
+    {
+        // Some providers send every parallel call at index 0, told apart only by the id of its first delta.
+        var port = Host.FreePort();
+        using var http = new System.Net.HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        string Delta(string? id, string? name, string args) => "data: " + new JsonObject { ["choices"] = new JsonArray(new JsonObject { ["index"] = 0,
+            ["delta"] = new JsonObject { ["tool_calls"] = new JsonArray(new JsonObject { ["index"] = 0, ["id"] = id,
+                ["function"] = new JsonObject { ["name"] = name, ["arguments"] = args } }) } }) }.ToJsonString() + "\n\n";
+        _ = Task.Run(async () =>
+        {
+            var c = await http.GetContextAsync();
+            c.Response.ContentType = "text/event-stream";
+            var sse = Delta("a", "read_file", "{\"path\":") + Delta(null, null, "\"a.txt\"}") + Delta("b", "list_dir", "{\"path\":")
+                + Delta(null, null, "\"src") + Delta("b", null, "\"}") + "data: [DONE]\n\n";
+            await c.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(sse));
+            c.Response.Close();
+        });
+        Config.Current.Providers["custom-fake"] = new ProviderConfig { Kind = "openai", Name = "Fake", BaseUrl = $"http://127.0.0.1:{port}/v1" };
+        var r = await Providers.StreamChat("custom-fake", new ChatRequest { Model = "m", Messages = [new() { ["role"] = "user", ["content"] = "oi" }] }, default);
+        Assert.Equal(["a read_file {\"path\":\"a.txt\"}", "b list_dir {\"path\":\"src\"}"],
+            r.Message["tool_calls"]!.AsArray().Select(c => $"{c!["id"]} {c["function"]!["name"]} {c["function"]!["arguments"]}"));
+    }
 }
