@@ -142,8 +142,9 @@ public partial class MainWindow
 			anim.Completed += (_, _) => { if (!armed) actions.Visibility = Visibility.Hidden; };
 		};
 		item.PreviewMouseLeftButtonUp += (_, e) => {
-			// Clicks on the rename and delete buttons must not also open the conversation.
-			if (IsInside(e.OriginalSource, actions)) return;
+			// Clicks on the rename and delete buttons, or inside the rename box, must not also open
+			// the conversation.
+			if (IsInside(e.OriginalSource, actions) || item.Content is TextBox) return;
 			OpenFromHistory(s.Id);
 		};
 		del.Click += (_, e) => {

@@ -94,9 +94,9 @@ public partial class McpPage : UserControl
 
     private void BuildList(string? select = null)
     {
-        // Detached while the items are rebuilt, so clearing and re-adding items does not fire
-        // ShowDetail for a half-built list; it is reattached before the reselect so that selection
-        // does go through ShowDetail.
+        // Detached while the items are rebuilt and the selection is restored, so neither fires
+        // ShowDetail: a rebuild must not overwrite fields being edited or the state of a running
+        // connect. Callers that show another server call ShowDetail themselves.
         ServerList.SelectionChanged -= ServerList_SelectionChanged;
         ServerList.Items.Clear();
 
@@ -162,7 +162,6 @@ public partial class McpPage : UserControl
                 Padding = new Thickness(8, 7, 10, 7),
             });
         }
-        ServerList.SelectionChanged += ServerList_SelectionChanged;
 
         // With no explicit target the current _sel is kept, so a rebuild triggered by Mcp.Changed
         // leaves the same server selected.
@@ -172,6 +171,7 @@ public partial class McpPage : UserControl
             var item = ServerList.Items.OfType<ListBoxItem>().FirstOrDefault(i => i.Tag as string == target);
             if (item != null) ServerList.SelectedItem = item;
         }
+        ServerList.SelectionChanged += ServerList_SelectionChanged;
     }
 
     // ————— seleção & detalhe —————
@@ -447,7 +447,8 @@ public partial class McpPage : UserControl
             _busy = false;
             SaveBtn.IsEnabled = true;
             Anim.Stop(SaveIcon);
-            SaveLabel.Text = "Salvar e reconectar";
+            // "Novo" may have opened the blank form while Restart ran.
+            SaveLabel.Text = _sel == null ? "Adicionar e conectar" : "Salvar e reconectar";
         }
         // Connect can be entered from Save and then the user may select another server, press
         // "Novo" or remove this one while Restart runs; comparing _sel with the name keeps the

@@ -229,8 +229,9 @@ public static class Markdown
                     Margin = new Thickness(0, stack.Count == 0 ? 0 : 2, 0, stack.Count == 0 ? 10 : 2),
                     Padding = new Thickness(22, 0, 0, 0),
                 };
-                // Keeps the source numbering, so "3." opens a list counting from 3.
-                if (ordered && int.TryParse(Regex.Match(m.Groups[2].Value, @"\d+").Value, out int start))
+                // Keeps the source numbering, so "3." opens a list counting from 3. A list can't
+                // count from 0, so "0." keeps the default start of 1.
+                if (ordered && int.TryParse(Regex.Match(m.Groups[2].Value, @"\d+").Value, out int start) && start > 0)
                     list.StartIndex = start;
                 if (stack.Count == 0) doc.Blocks.Add(list);
                 else
