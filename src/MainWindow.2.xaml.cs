@@ -65,8 +65,10 @@ public partial class MainWindow
         stack.Children.Add(row);
         stack.Children.Add(done);
         // The token callback can fire on a worker thread, so the update is marshalled to the
-        // dispatcher. Cancelling only hides the buttons; it never completes tcs.
-        ct.Register(() => Dispatcher.BeginInvoke(() => Done("Cancelado")));
+        // dispatcher. Cancelling only hides the buttons; it never completes tcs. Once the user has
+        // chosen, the card keeps that outcome and the registration is released.
+        var cancelled = ct.Register(() => Dispatcher.BeginInvoke(() => { if (!tcs.Task.IsCompleted) Done("Cancelado"); }));
+        _ = tcs.Task.ContinueWith(_ => cancelled.Dispose());
         var card = new Border
         {
             Background = r.Dangerous ? Res("ErrDim") : Res("Surface3"),

@@ -467,10 +467,10 @@ public partial class ProvidersPage : UserControl
             if (name.Length == 0) { ShowResult("Dê um nome ao provedor.", false); return; }
             if (!Uri.TryCreate(url, UriKind.Absolute, out _)) { ShowResult("Informe uma URL base válida (ex.: http://localhost:8000/v1).", false); return; }
             id = Providers.CustomId(name);
-            // A custom name can map onto a catalog id, and saving under it would overwrite that
-            // catalog provider. The suffix keeps the two apart. No check is made against other
-            // custom ids, so a second custom with the same name reuses the same id.
-            if (Providers.CatalogIds.Contains(id)) id += "-2";
+            // A custom name can map onto a catalog id or a saved custom provider's id, and saving
+            // under it would overwrite that provider. The first free suffix keeps them apart.
+            var baseId = id;
+            for (var n = 2; Providers.CatalogIds.Contains(id) || Config.Current.Providers.ContainsKey(id); n++) id = $"{baseId}-{n}";
             kind = (KindBox.SelectedItem as ComboBoxItem)?.Tag as string;
         }
         else

@@ -80,7 +80,7 @@ public sealed class Session
                 File.Move(tmp, FilePath, overwrite: true);
             }
         }
-        catch { }
+        catch (Exception ex) { Log.Error("sessão", ex); }
     }
 
     /// <summary>

@@ -681,7 +681,8 @@ public sealed class MascotPanel : Border
             _log.Children.Remove(typing);
             AddBot(reply);
         }
-        catch (OperationCanceledException) { _log.Children.Remove(typing); }
+        // Only the user's own cancel ends quietly; a client timeout is shown as an error below.
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested) { _log.Children.Remove(typing); }
         catch (Exception e)
         {
             _log.Children.Remove(typing);
