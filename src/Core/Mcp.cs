@@ -1,459 +1,282 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
-using System.Text;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Solsavik.Core;
 
-public sealed record McpToolInfo(string Name, string Description, JsonObject Schema);
-public class McpException(string message) : Exception(message);
-/// <summary>Queda da ligação (processo morreu, sessão expirou): quem chama reconecta e refaz.</summary>
-public sealed class McpDisconnectedException(string message) : McpException(message);
-
-/// <summary>
-/// MCP por stdio: o servidor roda como processo filho e troca mensagens JSON-RPC, uma por linha.
-/// </summary>
-internal sealed class StdioTransport : IMcpTransport
+/// <summary>Gerencia os servidores MCP <b>do usuário</b>. As tools deles viram nativas de todos os agentes, invocadas direto no processo. Evento <see cref="Changed"/> avisa quando a lista de tools muda (UI / prompt).</summary>
+public static class Mcp
 {
-    private readonly Process _p;
-    private int _id;
-    private readonly ConcurrentDictionary<int, TaskCompletionSource<JsonNode>> _pending = new();
-    private readonly StringBuilder _stderr = new();
-    private readonly object _writeLock = new();
-    private volatile bool _closed;
-    private readonly Task _errPump;
+    /// <summary>Dispara quando a lista de tools <b>disponíveis</b> muda (servidor conectou/caiu/editado). A UI escuta pra redesenhar; leem <see cref="AgentTools"/>.</summary>
+    public static event Action? Changed;
 
-    public StdioTransport(McpServerConfig c, string cwd)
+    /// <summary>Conexões ativas por nome de servidor (incluídos os com erro/desativados, pra mostrar estado).</summary>
+    private static readonly ConcurrentDictionary<string, McpConnection> Conns = new();
+    /// <summary>Nome de tool do modelo (<c>mcp__srv__tool</c>) → (servidor, tool original).</summary>
+    private static readonly ConcurrentDictionary<string, (string server, string tool)> NameMap = new();
+    private static List<Tool> _agentTools = new();
+    private static readonly object ToolsLock = new();
+
+    /// <summary>Extrai o <c>result</c> de uma resposta JSON-RPC; se vier <c>error</c>, lança <see cref="McpException"/> com a mensagem.</summary>
+    internal static JsonNode? Unwrap(JsonNode resp)
     {
-        // Command and arguments are quoted individually and wrapped in one outer pair of quotes;
-        // "/s" makes cmd strip just that outer pair and keep the inner quoting intact.
-        string cmdline = string.Join(" ", new[] { c.Command.Trim() }.Concat(c.Args).Select(Quote));
-        var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe", "/d /s /c \"" + cmdline + "\"")
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            StandardOutputEncoding = new UTF8Encoding(false),
-            StandardInputEncoding = new UTF8Encoding(false),
-            WorkingDirectory = Directory.Exists(cwd) ? cwd : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-        };
-        foreach (var kv in c.Env) psi.Environment[kv.Key] = kv.Value;
-        _p = Process.Start(psi) ?? throw new McpException("não foi possível iniciar o processo");
-        _errPump = Task.Run(() => Tools.Pump(_p.StandardError.BaseStream, l =>
-        {
-            if (l == null) return;
-            lock (_stderr)
-            {
-                _stderr.AppendLine(l);
-                // Keeps only the last 6000 characters of stderr, so a noisy server cannot grow
-                // memory without bound.
-                if (_stderr.Length > 6000) _stderr.Remove(0, _stderr.Length - 6000);
-            }
-        }));
-        _ = Task.Run(ReadLoop);
+        // Only an object-valued error throws. Otherwise result is returned, or null if it is
+        // absent.
+        if (resp["error"] is JsonObject err)
+            throw new McpException(err["message"]?.ToString() ?? err.ToJsonString());
+        return resp["result"];
     }
 
-    /// <summary>
-    /// Empty arguments become "" so they are not lost; arguments containing spaces or cmd
-    /// metacharacters are quoted, with inner quotes backslash-escaped.
-    /// </summary>
-    private static string Quote(string a) => a.Length == 0 ? "\"\""
-        : a.IndexOfAny(" \t&|<>^\"()%!".ToCharArray()) < 0 ? a
-        : "\"" + a.Replace("\"", "\\\"") + "\"";
+    /// <summary>Os servidores de MCP do usuário (nome → config), serve de lista na página/menu.</summary>
+    public static IReadOnlyDictionary<string, McpServerConfig> Servers => Config.Current.McpServers;
 
-    /// <summary>O que o processo imprimiu até agora — explica por que não conecta.</summary>
-    public string Diagnostics { get { lock (_stderr) return _stderr.ToString().Trim(); } }
+    /// <summary>Conector de MCP por nome (ou <c>null</c> se inexistente), útil pra ver status/erro/tools.</summary>
+    public static McpConnection? Get(string name) => Conns.TryGetValue(name, out McpConnection? c) ? c : null;
 
-    public bool Closed => _closed;
+    // ===== ciclo de vida =====
 
-    /// <summary>Resposta do servidor, pedido nosso ou notificação.</summary>
-    private async Task ReadLoop()
+    /// <summary>Liga os servidores em paralelo na carga.</summary>
+    public static Task StartAll() => Task.WhenAll(Servers.Keys.ToList().Select(async n => await Restart(n)));
+
+    /// <summary>(Re)inicia um servidor por nome: encerra o atual, cria nova conexão e conecta. Se desativado, nunca ativa o conector. Notifica <see cref="Changed"/> nos estados (desativado, conectando, conectado, erro) pra UI atualizar em tempo real.</summary>
+    public static async Task Restart(string name, CancellationToken ct = default)
     {
+        // No notification is sent here, because every path below ends in a Rebuild.
+        Stop(name, notify: false);
+        if (!Servers.TryGetValue(name, out McpServerConfig? cfg))
+        {
+            Rebuild();
+            return;
+        }
+        McpConnection conn = new(name, cfg);
+        Conns[name] = conn;
+        if (!cfg.Enabled)
+        {
+            conn.Status = "desativado";
+            Rebuild();
+            return;
+        }
+        // A command made only of whitespace counts as missing for a local server.
+        if (!cfg.IsRemote && cfg.Command.Trim().Length == 0)
+        {
+            conn.Status = "erro";
+            conn.Error = "informe o comando (ex.: npx)";
+            Rebuild();
+            return;
+        }
+        // The new connection is published before the handshake is awaited, so the UI can show its
+        // state while it connects.
+        Rebuild();
         try
         {
-            string? line;
-            while ((line = await _p.StandardOutput.ReadLineAsync()) != null)
-            {
-                if (line.Trim().Length == 0) continue;
-                JsonNode? n;
-                try { n = JsonNode.Parse(line); } catch { continue; }
-                if (n is not JsonObject o) continue;
-                bool request = o["method"] != null;
-                // Only responses (no "method") whose integer id is still pending complete a
-                // request; late replies after a timeout find no entry and are dropped.
-                if (!request && o["id"] is JsonValue iv && iv.TryGetValue<int>(out int id) && _pending.TryRemove(id, out var tcs))
-                {
-                    tcs.TrySetResult(o);
-                    continue;
-                }
-                // Server-initiated requests carrying an id must get an answer or the server
-                // blocks; messages with a method but no id are notifications and are ignored.
-                if (request && o["id"] != null) Reply(o); // o servidor perguntou algo e espera resposta
-            }
-        }
-        catch { }
-        // Reached on end of stream or any read error: every request still waiting fails at once
-        // with the tail of stderr instead of hanging until its timeout.
-        _closed = true;
-        // O stderr pode chegar depois do fim do stdout; espera um pouco por ele, que traz o motivo.
-        await Task.WhenAny(_errPump, Task.Delay(1000));
-        string diag = Diagnostics;
-        foreach (var kv in _pending)
-            kv.Value.TrySetException(new McpException("o servidor encerrou" + (diag.Length > 0 ? ": " + Last(diag, 600) : "")));
-        _pending.Clear();
-    }
-
-    private static string Last(string s, int n) => s.Length <= n ? s : "…" + s[^n..];
-
-    /// <summary>Requests do servidor que a gente precisa atender de cara, senão ele trava.</summary>
-    private void Reply(JsonObject req)
-    {
-        string? m = req["method"]?.ToString();
-        var res = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = req["id"]!.DeepClone() };
-        if (m == "ping") res["result"] = new JsonObject();
-        else if (m == "roots/list") res["result"] = new JsonObject { ["roots"] = new JsonArray() };
-        else res["error"] = new JsonObject { ["code"] = -32601, ["message"] = "método não suportado pelo Solsavik" };
-        Write(res);
-    }
-
-    private void Write(JsonObject msg)
-    {
-        if (_closed) throw new McpDisconnectedException("o servidor não está rodando" + (Diagnostics.Length > 0 ? ": " + Last(Diagnostics, 600) : ""));
-        try
-        {
-            lock (_writeLock) { _p.StandardInput.Write(msg.ToJsonString() + "\n"); _p.StandardInput.Flush(); }
-        }
-        catch (IOException e) { _closed = true; throw new McpDisconnectedException("o servidor encerrou: " + e.Message); }
-    }
-
-    public async Task<JsonNode?> Request(string method, JsonObject? prms, TimeSpan timeout, CancellationToken ct)
-    {
-        int id = Interlocked.Increment(ref _id);
-        // Continuations run asynchronously so completing the result inside ReadLoop does not run
-        // the caller's code on the reader task and stall further reads.
-        var tcs = new TaskCompletionSource<JsonNode>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _pending[id] = tcs;
-        var msg = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = method };
-        if (prms != null) msg["params"] = prms;
-        // The pending entry is registered before writing so a fast reply cannot arrive before it
-        // exists; if the write fails the entry is removed and the error propagates.
-        try { Write(msg); } catch { _pending.TryRemove(id, out _); throw; }
-        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        cts.CancelAfter(timeout);
-        using var reg = cts.Token.Register(() => tcs.TrySetCanceled());
-        try { return Mcp.Unwrap(await tcs.Task); }
-        catch (TaskCanceledException) when (!ct.IsCancellationRequested) { throw new McpException("tempo esgotado esperando '" + method + "'"); }
-        finally { _pending.TryRemove(id, out _); }
-    }
-
-    public Task Notify(string method, JsonObject? prms)
-    {
-        var msg = new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method };
-        if (prms != null) msg["params"] = prms;
-        Write(msg);
-        return Task.CompletedTask;
-    }
-
-    public void Dispose()
-    {
-        _closed = true;
-        try { if (!_p.HasExited) _p.Kill(true); } catch { }
-        _p.Dispose();
-    }
-}
-
-/// <summary>MCP por HTTP (Streamable): JSON-RPC em POST, resposta JSON ou SSE, id de sessão.</summary>
-internal sealed class HttpTransport : IMcpTransport
-{
-    private readonly string _url;
-    private readonly Dictionary<string, string> _headers;
-    private string? _session;
-    private string? _protocol;
-    private int _id;
-    private volatile bool _expired;
-
-    public HttpTransport(McpServerConfig c) { _url = c.Url.Trim(); _headers = c.Headers; }
-
-    /// <summary>
-    /// HTTP has no child process, so there is never stderr to report.
-    /// </summary>
-    public string Diagnostics => "";
-    /// <summary>
-    /// Closed only becomes true after a session-expiry 404; network errors leave it false.
-    /// </summary>
-    public bool Closed => _expired;
-
-    private HttpRequestMessage Build(JsonObject msg)
-    {
-        var req = new HttpRequestMessage(HttpMethod.Post, _url)
-        { Content = new StringContent(msg.ToJsonString(), Encoding.UTF8, "application/json") };
-        req.Headers.TryAddWithoutValidation("Accept", "application/json, text/event-stream");
-        if (_session != null) req.Headers.TryAddWithoutValidation("Mcp-Session-Id", _session);
-        if (_protocol != null) req.Headers.TryAddWithoutValidation("MCP-Protocol-Version", _protocol);
-        foreach (var kv in _headers) req.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
-        return req;
-    }
-
-    public async Task<JsonNode?> Request(string method, JsonObject? prms, TimeSpan timeout, CancellationToken ct)
-    {
-        int id = Interlocked.Increment(ref _id);
-        var msg = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = method };
-        if (prms != null) msg["params"] = prms;
-        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        cts.CancelAfter(timeout);
-        try
-        {
-            using var res = await Providers.Http.SendAsync(Build(msg), HttpCompletionOption.ResponseHeadersRead, cts.Token);
-            // The session id may arrive on any response, normally on initialize, and is sent back
-            // on every later request by Build.
-            if (res.Headers.TryGetValues("Mcp-Session-Id", out var sid)) _session = sid.FirstOrDefault();
-            // A 404 only counts as session expiry when a session id was in use and this is not the
-            // handshake; any other 404, or one during initialize, falls through and is reported as
-            // an ordinary HTTP error that does not trigger a reconnect.
-            if (!res.IsSuccessStatusCode)
-            {
-                // 404 é a sessão expirando no servidor: a conexão inteira virou lixo —
-                // o Connection reconecta e refaz.
-                if (res.StatusCode == System.Net.HttpStatusCode.NotFound && _session != null && method != "initialize")
-                {
-                    _expired = true;
-                    throw new McpDisconnectedException("a sessão MCP expirou no servidor");
-                }
-                string body = await res.Content.ReadAsStringAsync(cts.Token);
-                throw new McpException(Providers.HttpError(res.StatusCode, body).Message
-                    + ((int)res.StatusCode is 401 or 403 ? " — confira o cabeçalho Authorization/token." : ""));
-            }
-            JsonNode? result;
-            if ((res.Content.Headers.ContentType?.MediaType ?? "").Contains("event-stream"))
-                result = await ReadSse(res, id, cts.Token);
-            else
-            {
-                var n = JsonNode.Parse(await res.Content.ReadAsStringAsync(cts.Token));
-                // A batched JSON array response is searched for the entry matching this request's
-                // id, compared as text.
-                result = n is JsonArray arr ? arr.FirstOrDefault(x => x?["id"]?.ToString() == id.ToString()) : n;
-            }
-            // The negotiated protocol version is stored only after initialize and then sent as a
-            // header on all following requests.
-            if (method == "initialize") _protocol = result?["result"]?["protocolVersion"]?.ToString();
-            return Mcp.Unwrap(result ?? throw new McpException("resposta vazia do servidor"));
-        }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new McpException("tempo esgotado esperando '" + method + "'"); }
-    }
-
-    /// <summary>SSE: varre até chegar na resposta com o id pedido (as notificações passam).</summary>
-    private static async Task<JsonNode?> ReadSse(HttpResponseMessage res, int id, CancellationToken ct)
-    {
-        await using var s = await res.Content.ReadAsStreamAsync(ct);
-        using var r = new StreamReader(s, Encoding.UTF8);
-        var data = new StringBuilder();
-        string? line;
-        while ((line = await r.ReadLineAsync(ct)) != null)
-        {
-            // SSE data lines are concatenated until a blank line ends the event; an event that
-            // fails to parse is skipped.
-            if (line.StartsWith("data:")) data.Append(line[5..].TrimStart());
-            else if (line.Length == 0 && data.Length > 0)
-            {
-                JsonNode? n = null;
-                try { n = JsonNode.Parse(data.ToString()); } catch { }
-                data.Clear();
-                // Only a response with the requested id and no method ends the scan; notifications
-                // and server requests with the same id are passed over.
-                if (n?["id"]?.ToString() == id.ToString() && n["method"] == null) return n;
-            }
-        }
-        // Handles a stream that closes without a trailing blank line after the final event.
-        if (data.Length > 0)
-        {
-            try { var n = JsonNode.Parse(data.ToString()); if (n?["id"]?.ToString() == id.ToString()) return n; } catch { }
-        }
-        return null;
-    }
-
-    public async Task Notify(string method, JsonObject? prms)
-    {
-        var msg = new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method };
-        if (prms != null) msg["params"] = prms;
-        // Notifications are fire-and-forget: any HTTP failure is swallowed.
-        try { using var _ = await Providers.Http.SendAsync(Build(msg)); }
-        catch { }
-    }
-
-    public void Dispose()
-    {
-        if (_session == null) return;
-        // encerra a sessão por cortesia (DELETE com o id da sessão)
-        try
-        {
-            var req = new HttpRequestMessage(HttpMethod.Delete, _url);
-            req.Headers.TryAddWithoutValidation("Mcp-Session-Id", _session);
-            foreach (var kv in _headers) req.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
-            // The DELETE is not awaited, so disposal never blocks on the network.
-            _ = Providers.Http.SendAsync(req);
-        }
-        catch { }
-    }
-}
-
-/// <summary>
-/// Uma conexão viva com um servidor MCP. Faz o handshake, lista as ferramentas e roda
-/// chamadas. Se a conexão cai, a próxima chamada tenta reconectar de cara.
-/// </summary>
-public sealed class McpConnection : IDisposable
-{
-    private readonly System.Threading.SemaphoreSlim _reconnectLock = new(1, 1);
-    private IMcpTransport? _t;
-    public string Name { get; }
-    public McpServerConfig Cfg { get; }
-    public string Status { get; internal set; } = "parado";
-    public string? Error { get; internal set; }
-    public string ServerInfo { get; private set; } = "";
-    public List<McpToolInfo> Tools { get; private set; } = new();
-
-    public McpConnection(string name, McpServerConfig cfg) { Name = name; Cfg = cfg; }
-
-    /// <summary>Saída de stderr do processo, pra diagnosticar falha de conexão. Vazio em HTTP.</summary>
-    public string Diagnostics => _t?.Diagnostics ?? "";
-
-    public async Task Connect(CancellationToken ct)
-    {
-        Status = "conectando";
-        Error = null;
-        _t = Cfg.IsRemote ? new HttpTransport(Cfg) : new StdioTransport(Cfg, Config.Settings.Cwd);
-        // Handshake. O primeiro npx do servidor pode demorar a baixar o pacote, então o tempo é folgado.
-        var init = await _t.Request("initialize", new JsonObject
-        {
-            ["protocolVersion"] = "2025-06-18",
-            ["capabilities"] = new JsonObject(),
-            ["clientInfo"] = new JsonObject { ["name"] = "Solsavik", ["version"] = "1.0" },
-        }, TimeSpan.FromSeconds(120), ct);
-        var si = init?["serverInfo"];
-        ServerInfo = si == null ? "" : $"{si["name"]} {si["version"]}".Trim();
-        await _t.Notify("notifications/initialized", null);
-        var tools = new List<McpToolInfo>();
-        string? cursor = null;
-        // Capped at 20 pages so a server that keeps returning a cursor cannot loop forever.
-        for (int page = 0; page < 20; page++)   // servidor paginado: segue o cursor
-        {
-            var res = await _t.Request("tools/list", cursor != null ? new JsonObject { ["cursor"] = cursor } : null, TimeSpan.FromSeconds(60), ct);
-            foreach (var item in res?["tools"] as JsonArray ?? new JsonArray())
-            {
-                if (item is not JsonObject t) continue;
-                // Tools without an input schema get an empty object schema; the schema is cloned
-                // so the stored tool does not keep a parent in the response tree.
-                var schema = t["inputSchema"] as JsonObject ?? new JsonObject { ["type"] = "object", ["properties"] = new JsonObject() };
-                tools.Add(new McpToolInfo(t["name"]?.ToString() ?? "", t["description"]?.ToString() ?? "", (JsonObject)schema.DeepClone()));
-            }
-            cursor = res?["nextCursor"]?.ToString();
-            if (string.IsNullOrEmpty(cursor)) break;
-        }
-        // Tools with no name are dropped because they cannot be called.
-        Tools = tools.Where(t => t.Name.Length > 0).ToList();
-        Status = "conectado";
-    }
-
-    /// <summary>
-    /// Refaz o handshake se a conexão caiu — servidor que morreu sozinho, sessão HTTP que
-    /// expirou. Uma queda ocasional se resolve dentro da própria chamada. Protegida por lock
-    /// pra várias chamadas não reconectarem ao mesmo tempo; quem chamou depois encontra a
-    /// nova conexão já viva.
-    /// </summary>
-    private async Task<bool> Reconnect(CancellationToken ct)
-    {
-        if (!Cfg.Enabled) return false;
-        await _reconnectLock.WaitAsync(ct);
-        try
-        {
-            // Conferência do lock: dentro da seção crítica, alguém pode ter reconectado já —
-            // nesse caso a chamada corrente pode ir direto tentar de novo.
-            if (_t is { Closed: false } && Status == "conectado") return true;
-            try { _t?.Dispose(); } catch { }
-            _t = null;
-            Log.Write("MCP '" + Name + "': conexão perdida, reconectando…");
-            await Connect(ct);
-            Log.Write($"MCP '{Name}' reconectado: {Tools.Count} ferramentas");
-            return true;
+            await conn.Connect(ct);
+            Log.Write($"MCP '{name}' conectado: {conn.Tools.Count} ferramentas");
         }
         catch (Exception e)
         {
-            Status = "erro";
-            Error = e is OperationCanceledException ? "reconexão interrompida" : e.Message;
-            try { _t?.Dispose(); } catch { }
-            _t = null;
-            Log.Write("MCP '" + Name + "': falha ao reconectar: " + Error);
-            // A cancellation by the caller's own token is rethrown so Call stops; any other
-            // failure, including a timeout inside Connect, becomes false and Call rethrows the
-            // original disconnect.
-            if (e is OperationCanceledException && ct.IsCancellationRequested) throw;
-            return false;
+            conn.Status = "erro";
+            // os diagnósticos trazem o motivo real de quando o handshake falha. O Contains()==false protege de duplicar o diag se já está no texto da exceção
+            conn.Error = e.Message + (conn.Diagnostics.Length > 0 && !e.Message.Contains(conn.Diagnostics)
+                ? "\n" + conn.Diagnostics[^Math.Min(800, conn.Diagnostics.Length)..] : "");
+            conn.Dispose();
+            Log.Write($"MCP '{name}' falhou: {e.Message}");
         }
-        finally { _reconnectLock.Release(); Mcp.Refresh(); }
+        // só anuncia se esta conexão ainda for a atual (pode ter sido religada enquanto conectava)
+        if (Conns.TryGetValue(name, out McpConnection? cur) && ReferenceEquals(cur, conn))
+            Rebuild();
     }
 
-    public async Task<ToolResult> Call(string tool, JsonObject args, CancellationToken ct)
+    /// <summary>Encerra um servidor e, se pedido, republica as tools.</summary>
+    public static void Stop(string name, bool notify = true)
     {
-        try
-        {
-            // A missing transport counts as a disconnect, so a connection that failed earlier gets
-            // a reconnect attempt on the next call.
-            return Result(await (_t ?? throw new McpDisconnectedException("não conectado")).Request("tools/call", new JsonObject
-            {
-                ["name"] = tool,
-                ["arguments"] = args.DeepClone(),
-            }, Cfg.ToolTimeout, ct));
-        }
-        catch (McpDisconnectedException)
-        {
-            // queda pura (sessão expirou, processo morreu): reconecta na hora e refaz a
-            // chamada uma vez. Outros erros não entram aqui.
-            if (!await Reconnect(ct)) throw;
-            return Result(await (_t ?? throw new McpDisconnectedException("não conectado")).Request("tools/call", new JsonObject
-            {
-                ["name"] = tool,
-                ["arguments"] = args.DeepClone(),
-            }, Cfg.ToolTimeout, ct));
-        }
+        if (Conns.TryRemove(name, out McpConnection? c))
+            c.Dispose();
+        if (notify)
+            Rebuild();
     }
 
-    private static ToolResult Result(JsonNode? r)
+    /// <summary>Encerra todos, p.ex. direto no Shutdown `hook`.</summary>
+    public static void StopAll()
     {
-        var content = r?["content"] as JsonArray;
-        var sb = new StringBuilder();
-        if (content != null)
-            foreach (var c in content)
+        // The keys are copied to a list because Stop removes entries while the loop runs.
+        foreach (string n in Conns.Keys.ToList())
+            Stop(n, notify: false);
+        Rebuild();
+    }
+
+    // ===== tools como ferramentas do agente =====
+
+    /// <summary>Só alfanumérico/_/-, pra um nome de ferramenta válido.</summary>
+    private static string San(string s) => System.Text.RegularExpressions.Regex.Replace(
+        s, "[^a-zA-Z0-9_-]", "_");
+
+    /// <summary>Nome de ferramenta que o modelo enxerga (único, ≤64).</summary>
+    public static string ToolName(string server, string tool)
+    {
+        string full = "mcp__" + San(server) + "__" + San(tool);
+        if (full.Length <= 64) return full;
+        // The name is cut to its first 55 characters plus "_" and the first 8 hex digits of the
+        // SHA-1 of the full name, so long names that share a prefix stay distinct. For example, a
+        // 70-character name becomes 55 + 1 + 8 = 64.
+        string h = Convert.ToHexString(SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(full)))[..8].ToLowerInvariant();
+        return full[..55] + "_" + h; // 55 + "_" + 8 = 64
+    }
+
+    /// <summary>Resolve o nome recebido do modelo para (servidor, tool original).</summary>
+    public static (string server, string tool)? Resolve(string agentToolName)
+        => NameMap.TryGetValue(agentToolName, out var k) ? k : null;
+
+    /// <summary>Recalcula o índice de tools sob demanda sem expor Rebuild público. Não chamar em fluxos normais.</summary>
+    internal static void Refresh() => Rebuild();
+
+    /// <summary>Recomputa <see cref="AgentTools"/> a partir dos servidores conectados (namespaceados por nome do servidor, sem colisão com as nativas) e notifica a UI. Chamado ao ligar/desligar conexão.</summary>
+    private static void Rebuild()
+    {
+        List<Tool> list = new();
+        NameMap.Clear();
+        foreach (McpConnection conn in Conns.Values.Where(c => c.Status == "conectado").OrderBy(c => c.Name))
+            foreach (McpToolInfo t in conn.Tools)
             {
-                // Each content block after the first goes on its own line.
-                if (sb.Length > 0) sb.AppendLine();
-                switch (c?["type"]?.ToString())
+                string agentName = ToolName(conn.Name, t.Name);
+                // Different servers or tools can sanitize or truncate to the same name. Only the
+                // first one is kept, and the ordering by server name makes that choice the same on
+                // every rebuild.
+                if (NameMap.ContainsKey(agentName)) continue;
+                NameMap[agentName] = (conn.Name, t.Name);
+                // These are per-iteration copies, so each Run lambda calls its own connection and
+                // tool.
+                McpConnection c = conn;
+                string toolName = t.Name;
+                // The schema is deep-cloned so filling in defaults never changes the connection's
+                // copy.
+                JsonObject p = (JsonObject) t.Schema.DeepClone();
+                // The ??= only fills keys the server left out, so a schema with no type or
+                // properties still reaches the model as an object.
+                p["type"] ??= "object";
+                p["properties"] ??= new JsonObject();
+                list.Add(new Tool
                 {
-                    case "text": sb.Append(c?["text"]?.ToString()); break;
-                    case "image": sb.Append("[imagem " + (c?["mimeType"]?.ToString() ?? "") + "]"); break;
-                    case "resource":
-                        sb.Append(c?["resource"]?["text"]?.ToString()
-                            ?? "[recurso " + (c?["resource"]?["uri"]?.ToString() ?? "") + "]");
-                        break;
-                    case "resource_link": sb.Append("[recurso " + (c?["uri"]?.ToString() ?? "") + "]"); break;
-                    // Unknown content types are emitted as their raw JSON.
-                    default: sb.Append(c); break;
-                }
+                    Name = agentName,
+                    Description = $"[MCP {conn.Name}] " + (t.Description.Length > 900 ? t.Description[..900] + "…" : t.Description),
+                    Parameters = p,
+                    Kind = "exec",
+                    Run = (JsonObject args, ToolCtx ctx) => c.Call(toolName, args, ctx.Ct),
+                    Summary = (JsonObject a) =>
+                    {
+                        // Calls with no arguments get an empty summary. Longer ones are cut at 120
+                        // characters.
+                        string s = a.ToJsonString();
+                        return s == "{}" ? "" : (s.Length > 120 ? s[..120] + "…" : s);
+                    }
+                });
             }
-        // GetValue<bool> throws if "isError" is present but not a boolean.
-        bool isError = r?["isError"]?.GetValue<bool>() ?? false;
-        return new ToolResult(!isError, Tools_Truncate(sb.ToString()));
+        // The whole list is swapped rather than edited, so anyone holding an earlier AgentTools()
+        // result keeps a stable snapshot.
+        lock (ToolsLock) _agentTools = list;
+        Changed?.Invoke();
     }
 
-    private static string Tools_Truncate(string s) =>
-        Solsavik.Core.Tools.Truncate(s.Length == 0 ? "(sem saída)" : s, 30000);
+    /// <summary>As tools MCP atuais: anexar à lista de um agente, pra ele a invocar direto.</summary>
+    public static IReadOnlyList<Tool> AgentTools() { lock (ToolsLock) return _agentTools; }
 
-    public void Dispose()
+    /// <summary>Quantidade de tools disponíveis (pra exibição).</summary>
+    public static int ToolCount => AgentTools().Count;
+
+    // ===== CRUD =====
+
+    /// <summary>Salva/adiciona (sobrescreve se mesmo nome; se o nome antigo difere, remove e encerra o antigo). Usado pela UI de Adicionar/Editar.</summary>
+    public static void Save(string name, McpServerConfig cfg, string? oldName = null)
     {
-        try { _t?.Dispose(); } catch { }
-        _t = null;
+        if (oldName != null && oldName != name)
+        {
+            Config.Current.McpServers.Remove(oldName);
+            Stop(oldName, notify: false);
+        }
+        Config.Current.McpServers[name] = cfg;
+        Config.Save();
     }
+
+    /// <summary>Remove pelo nome, encerra a conexão e republica as tools.</summary>
+    public static void Remove(string name)
+    {
+        Stop(name, notify: true);
+        Config.Current.McpServers.Remove(name);
+        Config.Save();
+        Rebuild();
+    }
+
+    /// <summary>Importa o JSON no padrão Claude/Cursor (<c>mcpServers</c>): nome → <c>command</c>/<c>args</c>/<c>env</c> ou <c>url</c>. Aceita também <c>servers</c> e <c>mcp</c> como chave externa (ou o objeto raiz direto); <c>mcpServers</c> tem precedência. Devolve os nomes importados e salva a config no fim.</summary>
+    public static List<string> Import(string json)
+    {
+        if (JsonNode.Parse(json, null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) is not JsonObject root)
+            throw new McpException("JSON inválido");
+        // The keys are tried in order mcpServers, servers, mcp. If none is an object, the root's
+        // own keys are treated as server names.
+        JsonObject? servers = root["mcpServers"] as JsonObject ?? root["servers"] as JsonObject
+            ?? root["mcp"] as JsonObject // VS Code mcp.json / alguns wrappers usam esta chave
+            ?? root;
+        List<string> imported = new();
+        foreach (var (name, node) in servers)
+        {
+            // Entries that are not objects, such as strings or numbers, are skipped without error.
+            if (node is not JsonObject o) continue;
+            McpServerConfig cfg = new()
+            {
+                Command = o["command"]?.ToString() ?? "",
+                Url = o["url"]?.ToString() ?? o["serverUrl"]?.ToString() ?? "",
+                Enabled = !(o["disabled"] is JsonValue j && j.TryGetValue<bool>(out bool dis) && dis)
+            };
+            // An array command replaces both Command and Args. Entries from "args" are then
+            // appended after its tail.
+            if (o["command"] is JsonArray cmd) // formato Continue/Zed: command é array
+            {
+                List<string> parts = cmd.Select(x => x?.ToString() ?? "").ToList();
+                cfg.Command = parts.FirstOrDefault() ?? "";
+                cfg.Args = parts.Skip(1).ToList();
+            }
+            foreach (JsonNode? a in o["args"] as JsonArray ?? new JsonArray())
+                cfg.Args.Add(a?.ToString() ?? "");
+            foreach (var (k, v) in (o["env"] ?? o["environment"]) as JsonObject ?? new JsonObject())
+                cfg.Env[k] = v?.ToString() ?? "";
+            foreach (var (k, v) in o["headers"] as JsonObject ?? new JsonObject())
+                cfg.Headers[k] = v?.ToString() ?? "";
+            if (!cfg.IsRemote && cfg.Command.Length == 0) continue; // nem URL nem comando: servidor mal formado, ignora
+            // An existing server with the same name is overwritten.
+            Config.Current.McpServers[name] = cfg;
+            imported.Add(name);
+        }
+        // The error is thrown before Save, and in that case no entry was written to the config.
+        if (imported.Count == 0)
+            throw new McpException("nenhum servidor encontrado no JSON (esperado: {\"mcpServers\": {…}})");
+        Config.Save();
+        return imported;
+    }
+
+    /// <summary>Divide uma linha de comando em tokens, separando por espaço e respeitando aspas.</summary>
+    public static List<string> ParseArgs(string line)
+    {
+        List<string> r = new();
+        System.Text.StringBuilder cur = new();
+        bool q = false, started = false;
+        foreach (char c in line)
+        {
+            // A quote only toggles quoting and is dropped. It marks the token as started, so ""
+            // yields an empty token and a"b c"d yields the single token ab cd.
+            if (c == '"') { q = !q; started = true; continue; }
+            if (char.IsWhiteSpace(c) && !q)
+            {
+                if (started) { r.Add(cur.ToString()); cur.Clear(); started = false; }
+                continue;
+            }
+            cur.Append(c); started = true;
+        }
+        // The last token is added here, since it has no trailing whitespace to flush it.
+        if (started) r.Add(cur.ToString());
+        return r;
+    }
+
+    /// <summary>Inversa da <see cref="ParseArgs"/>: aspas nos tokens vazios ou que tiverem espaço.</summary>
+    public static string JoinArgs(IEnumerable<string> args)
+        => string.Join(" ", args.Select(a => a.Length > 0 && !a.Any(char.IsWhiteSpace) ? a : "\"" + a + "\""));
 }
