@@ -201,7 +201,7 @@ public static partial class Agent
 
         // Shallow copy: replacements go into this list as clones, so the caller's list and stored
         // messages stay untouched.
-        var list = messages.Select(m => m).ToList();
+        var list = messages.ToList();
         var lastUser = list.FindLastIndex(m => m["role"]?.ToString() == "user");
         // The last 8 messages are never trimmed, so the result may still exceed the budget;
         // trimmed is true anyway.

@@ -2,7 +2,6 @@ using System.IO;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using System.Windows;
 
 namespace Solsavik.Core;
 

@@ -108,13 +108,13 @@ public static class Mcp
     // ===== tools como ferramentas do agente =====
 
     /// <summary>Só alfanumérico/_/-, pra um nome de ferramenta válido.</summary>
-    private static string San(string s) => System.Text.RegularExpressions.Regex.Replace(
+    private static string Sanitize(string s) => System.Text.RegularExpressions.Regex.Replace(
         s, "[^a-zA-Z0-9_-]", "_");
 
     /// <summary>Nome de ferramenta que o modelo enxerga (único, ≤64).</summary>
     public static string ToolName(string server, string tool)
     {
-        string full = "mcp__" + San(server) + "__" + San(tool);
+        string full = "mcp__" + Sanitize(server) + "__" + Sanitize(tool);
         if (full.Length <= 64) return full;
         // The name is cut to its first 55 characters plus "_" and the first 8 hex digits of the
         // SHA-1 of the full name, so long names that share a prefix stay distinct. For example, a

@@ -308,7 +308,7 @@ internal sealed class HttpTransport : IMcpTransport
 public sealed class McpConnection : IDisposable
 {
     private readonly System.Threading.SemaphoreSlim _reconnectLock = new(1, 1);
-    private IMcpTransport? _t;
+    private IMcpTransport? _transport;
     public string Name { get; }
     public McpServerConfig Cfg { get; }
     public string Status { get; internal set; } = "parado";
@@ -319,15 +319,15 @@ public sealed class McpConnection : IDisposable
     public McpConnection(string name, McpServerConfig cfg) { Name = name; Cfg = cfg; }
 
     /// <summary>Saída de stderr do processo, pra diagnosticar falha de conexão. Vazio em HTTP.</summary>
-    public string Diagnostics => _t?.Diagnostics ?? "";
+    public string Diagnostics => _transport?.Diagnostics ?? "";
 
     public async Task Connect(CancellationToken ct)
     {
         Status = "conectando";
         Error = null;
-        _t = Cfg.IsRemote ? new HttpTransport(Cfg) : new StdioTransport(Cfg, Config.Settings.Cwd);
+        _transport = Cfg.IsRemote ? new HttpTransport(Cfg) : new StdioTransport(Cfg, Config.Settings.Cwd);
         // Handshake. O primeiro npx do servidor pode demorar a baixar o pacote, então o tempo é folgado.
-        var init = await _t.Request("initialize", new JsonObject
+        var init = await _transport.Request("initialize", new JsonObject
         {
             ["protocolVersion"] = "2025-06-18",
             ["capabilities"] = new JsonObject(),
@@ -335,13 +335,13 @@ public sealed class McpConnection : IDisposable
         }, TimeSpan.FromSeconds(120), ct);
         var si = init?["serverInfo"];
         ServerInfo = si == null ? "" : $"{si["name"]} {si["version"]}".Trim();
-        await _t.Notify("notifications/initialized", null);
+        await _transport.Notify("notifications/initialized", null);
         var tools = new List<McpToolInfo>();
         string? cursor = null;
         // Capped at 20 pages so a server that keeps returning a cursor cannot loop forever.
         for (int page = 0; page < 20; page++)   // servidor paginado: segue o cursor
         {
-            var res = await _t.Request("tools/list", cursor != null ? new JsonObject { ["cursor"] = cursor } : null, TimeSpan.FromSeconds(60), ct);
+            var res = await _transport.Request("tools/list", cursor != null ? new JsonObject { ["cursor"] = cursor } : null, TimeSpan.FromSeconds(60), ct);
             foreach (var item in res?["tools"] as JsonArray ?? new JsonArray())
             {
                 if (item is not JsonObject t) continue;
@@ -372,9 +372,9 @@ public sealed class McpConnection : IDisposable
         {
             // Conferência do lock: dentro da seção crítica, alguém pode ter reconectado já —
             // nesse caso a chamada corrente pode ir direto tentar de novo.
-            if (_t is { Closed: false } && Status == "conectado") return true;
-            try { _t?.Dispose(); } catch { }
-            _t = null;
+            if (_transport is { Closed: false } && Status == "conectado") return true;
+            try { _transport?.Dispose(); } catch { }
+            _transport = null;
             Log.Write("MCP '" + Name + "': conexão perdida, reconectando…");
             await Connect(ct);
             Log.Write($"MCP '{Name}' reconectado: {Tools.Count} ferramentas");
@@ -384,8 +384,8 @@ public sealed class McpConnection : IDisposable
         {
             Status = "erro";
             Error = e is OperationCanceledException ? "reconexão interrompida" : e.Message;
-            try { _t?.Dispose(); } catch { }
-            _t = null;
+            try { _transport?.Dispose(); } catch { }
+            _transport = null;
             Log.Write("MCP '" + Name + "': falha ao reconectar: " + Error);
             // A cancellation by the caller's own token is rethrown so Call stops; any other
             // failure, including a timeout inside Connect, becomes false and Call rethrows the
@@ -402,7 +402,7 @@ public sealed class McpConnection : IDisposable
         {
             // A missing transport counts as a disconnect, so a connection that failed earlier gets
             // a reconnect attempt on the next call.
-            return Result(await (_t ?? throw new McpDisconnectedException("não conectado")).Request("tools/call", new JsonObject
+            return Result(await (_transport ?? throw new McpDisconnectedException("não conectado")).Request("tools/call", new JsonObject
             {
                 ["name"] = tool,
                 ["arguments"] = args.DeepClone(),
@@ -413,7 +413,7 @@ public sealed class McpConnection : IDisposable
             // queda pura (sessão expirou, processo morreu): reconecta na hora e refaz a
             // chamada uma vez. Outros erros não entram aqui.
             if (!await Reconnect(ct)) throw;
-            return Result(await (_t ?? throw new McpDisconnectedException("não conectado")).Request("tools/call", new JsonObject
+            return Result(await (_transport ?? throw new McpDisconnectedException("não conectado")).Request("tools/call", new JsonObject
             {
                 ["name"] = tool,
                 ["arguments"] = args.DeepClone(),
@@ -445,15 +445,15 @@ public sealed class McpConnection : IDisposable
             }
         // GetValue<bool> throws if "isError" is present but not a boolean.
         bool isError = r?["isError"]?.GetValue<bool>() ?? false;
-        return new ToolResult(!isError, Tools_Truncate(sb.ToString()));
+        return new ToolResult(!isError, TruncateOutput(sb.ToString()));
     }
 
-    private static string Tools_Truncate(string s) =>
+    private static string TruncateOutput(string s) =>
         Solsavik.Core.Tools.Truncate(s.Length == 0 ? "(sem saída)" : s, 30000);
 
     public void Dispose()
     {
-        try { _t?.Dispose(); } catch { }
-        _t = null;
+        try { _transport?.Dispose(); } catch { }
+        _transport = null;
     }
 }

@@ -96,27 +96,26 @@ namespace Solsavik.Core
         // Traduz o erro da API numa dica acionável.
         public static string Explain(string message)
         {
-            var m = message;
             string hint = null;
             // The checks run in order and only the first match adds a hint, so a message that
             // contains both 401 and "rate limit" is explained as an authentication problem.
-            if (Regex.IsMatch(m, @"\b(401|403)\b|invalid[_ ]api[_ ]key|unauthori[sz]ed|authentication|incorrect api key|JWS|JWE", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(message, @"\b(401|403)\b|invalid[_ ]api[_ ]key|unauthori[sz]ed|authentication|incorrect api key|JWS|JWE", RegexOptions.IgnoreCase))
                 hint = "A chave de API foi recusada. Abra **Provedores** e cole a chave de novo (inteira, sem espaços). Se continuar, gere uma chave nova no site do provedor.";
-            else if (Regex.IsMatch(m, @"\b402\b|insufficient[_ ]quota|billing|credit|payment", RegexOptions.IgnoreCase))
+            else if (Regex.IsMatch(message, @"\b402\b|insufficient[_ ]quota|billing|credit|payment", RegexOptions.IgnoreCase))
                 hint = "O provedor diz que acabaram os créditos ou a cota dessa chave. Troque de modelo/provedor ou adicione créditos.";
-            else if (Regex.IsMatch(m, @"context[_ ]length|maximum context|too many tokens|context window|prompt is too long|reduce the length|token limit", RegexOptions.IgnoreCase))
+            else if (Regex.IsMatch(message, @"context[_ ]length|maximum context|too many tokens|context window|prompt is too long|reduce the length|token limit", RegexOptions.IgnoreCase))
                 hint = "A conversa ficou grande demais para esse modelo. Use **/compact** para resumir ou comece uma **nova conversa**.";
-            else if (Regex.IsMatch(m, @"\b404\b|model[_ ]not[_ ]found|does not exist|no such model|unknown model", RegexOptions.IgnoreCase))
+            else if (Regex.IsMatch(message, @"\b404\b|model[_ ]not[_ ]found|does not exist|no such model|unknown model", RegexOptions.IgnoreCase))
                 hint = "Esse modelo não foi encontrado no provedor. Escolha outro no seletor de modelos (ou atualize a lista com **/models**).";
-            else if (Regex.IsMatch(m, @"\b429\b|rate[_ ]limit|too many requests", RegexOptions.IgnoreCase))
+            else if (Regex.IsMatch(message, @"\b429\b|rate[_ ]limit|too many requests", RegexOptions.IgnoreCase))
                 hint = "Limite de uso do provedor atingido. Espere um pouco ou troque de modelo.";
-            else if (Regex.IsMatch(m, @"\b(500|502|503|504|520|521|522|523|524|529)\b|overloaded|unavailable|bad gateway", RegexOptions.IgnoreCase))
+            else if (Regex.IsMatch(message, @"\b(500|502|503|504|520|521|522|523|524|529)\b|overloaded|unavailable|bad gateway", RegexOptions.IgnoreCase))
                 hint = "O provedor está instável agora. Tente de novo em alguns segundos ou troque de modelo.";
-            else if (Regex.IsMatch(m, @"tool|function", RegexOptions.IgnoreCase) && Regex.IsMatch(m, @"\b400\b|not support|unsupported", RegexOptions.IgnoreCase))
+            else if (Regex.IsMatch(message, @"tool|function", RegexOptions.IgnoreCase) && Regex.IsMatch(message, @"\b400\b|not support|unsupported", RegexOptions.IgnoreCase))
                 hint = "Esse modelo parece não aceitar ferramentas (tools). Escolha um modelo com suporte a function calling.";
-            else if (Regex.IsMatch(m, @"No such host|Nenhum host|SocketException|connection|conex|timed? ?out|tempo limite|travada|SSL", RegexOptions.IgnoreCase))
+            else if (Regex.IsMatch(message, @"No such host|Nenhum host|SocketException|connection|conex|timed? ?out|tempo limite|travada|SSL", RegexOptions.IgnoreCase))
                 hint = "Não consegui falar com o provedor. Verifique a internet (ou, no caso de Ollama/LM Studio, se o servidor local está rodando).";
-            return hint is null ? m : m + "\n\n" + hint;
+            return hint is null ? message : message + "\n\n" + hint;
         }
 
         public static bool IsConfigured(string id)
@@ -298,8 +297,8 @@ namespace Solsavik.Core
                 // Non-chat models are filtered out unless that would leave the list empty. In that
                 // case the full list is kept, so the picker is never blank because of the filter
                 // alone.
-                var floor = list.Where(m => !NonChat.IsMatch(m.Id)).ToList();
-                if (floor.Count > 0) list = floor;
+                var chatOnly = list.Where(m => !NonChat.IsMatch(m.Id)).ToList();
+                if (chatOnly.Count > 0) list = chatOnly;
                 list = list.OrderBy(m => m.Id, StringComparer.OrdinalIgnoreCase).ToList();
             }
 
@@ -501,7 +500,7 @@ namespace Solsavik.Core
             var lead = new StringBuilder();
             bool leadDone = false;
 
-            void Arg(string part)
+            void EmitText(string part)
             {
                 // The first few characters of the reply are held back until there are at least 4
                 // or a newline appears, so a leading "[S]" or "[START]" marker can be stripped
@@ -523,7 +522,7 @@ namespace Solsavik.Core
             // Splits inline <think>...</think> text into reasoning and visible content. The state
             // survives across chunks, so a tag opened in one delta and closed in a later one still
             // routes correctly. A tag that is itself split across two chunks is not recognised.
-            void AppendStd(string s)
+            void AppendContent(string s)
             {
                 while (s.Length > 0)
                 {
@@ -540,8 +539,8 @@ namespace Solsavik.Core
                     else
                     {
                         var start = s.IndexOf("<think>", StringComparison.Ordinal);
-                        if (start < 0) { Arg(s); break; }
-                        if (start > 0) Arg(s[..start]);
+                        if (start < 0) { EmitText(s); break; }
+                        if (start > 0) EmitText(s[..start]);
                         s = s[(start + 7)..]; inThink = true;
                     }
                 }
@@ -562,7 +561,7 @@ namespace Solsavik.Core
                     var r = Str(delta["reasoning_content"]) ?? Str(delta["reasoning"]);
                     if (!string.IsNullOrEmpty(r)) { reasoning.Append(r); rq.OnThinking?.Invoke(r); }
                     var c = Str(delta["content"]);
-                    if (!string.IsNullOrEmpty(c)) AppendStd(c);
+                    if (!string.IsNullOrEmpty(c)) AppendContent(c);
                     if (delta["tool_calls"] is JsonArray tcs)
                     {
                         foreach (var tc in tcs)
@@ -597,7 +596,7 @@ namespace Solsavik.Core
             }, ct);
 
             // A reply shorter than 4 characters with no newline never leaves the holding buffer
-            // inside Arg, so it is flushed here after the stream ends, with the same marker
+            // inside EmitText, so it is flushed here after the stream ends, with the same marker
             // stripped.
             if (!leadDone && lead.Length > 0)
             {
@@ -737,7 +736,7 @@ namespace Solsavik.Core
             if (fallback == 1) res = await SendWithRetry(d, url, plain, ct, rq.OnRetry);
             // Blocks are sorted by their stream index, so the rebuilt content keeps the order the
             // API produced even if events for different indexes interleave.
-            var blocks = new SortedDictionary<int, Blk>();
+            var blocks = new SortedDictionary<int, ContentBlock>();
             int inTok = 0, outTok = 0;
             string finish = null;
 
@@ -758,26 +757,26 @@ namespace Solsavik.Core
                         {
                             var idx = Int(p["index"]) ?? 0;
                             var cb = p["content_block"] as JsonObject;
-                            var blk = new Blk { Type = Str(cb?["type"]) ?? "", Id = Str(cb?["id"]) ?? "", Name = Str(cb?["name"]) ?? "", Data = Str(cb?["data"]) };
-                            var ct0 = Str(cb?["text"]); if (ct0 != null) blk.Text.Append(ct0);
+                            var blk = new ContentBlock { Type = Str(cb?["type"]) ?? "", Id = Str(cb?["id"]) ?? "", Name = Str(cb?["name"]) ?? "", Data = Str(cb?["data"]) };
+                            var text = Str(cb?["text"]); if (text != null) blk.Text.Append(text);
                             var th = Str(cb?["thinking"]); if (th != null) blk.Thinking.Append(th);
                             blocks[idx] = blk;
                         }
                         break;
                     case "content_block_delta":
                         // A delta for an index that never had a content_block_start is ignored.
-                        if (!blocks.TryGetValue(Int(p["index"]) ?? 0, out var b0)) break;
+                        if (!blocks.TryGetValue(Int(p["index"]) ?? 0, out var block)) break;
                         var delta = p["delta"] as JsonObject;
                         switch (Str(delta?["type"]))
                         {
                             case "text_delta":
                                 {
-                                    var t = Str(delta["text"]) ?? ""; b0.Text.Append(t); rq.OnText?.Invoke(t);
+                                    var t = Str(delta["text"]) ?? ""; block.Text.Append(t); rq.OnText?.Invoke(t);
                                     break;
                                 }
-                            case "thinking_delta": { var t = Str(delta["thinking"]) ?? ""; b0.Thinking.Append(t); rq.OnThinking?.Invoke(t); break; }
-                            case "signature_delta": b0.Sig.Append(Str(delta["signature"])); break;
-                            case "input_json_delta": b0.Json.Append(Str(delta["partial_json"])); break;
+                            case "thinking_delta": { var t = Str(delta["thinking"]) ?? ""; block.Thinking.Append(t); rq.OnThinking?.Invoke(t); break; }
+                            case "signature_delta": block.Sig.Append(Str(delta["signature"])); break;
+                            case "input_json_delta": block.Json.Append(Str(delta["partial_json"])); break;
                         }
                         break;
                     case "message_delta":
@@ -825,6 +824,6 @@ namespace Solsavik.Core
             return new(msg, inTok, outTok, finish == "tool_use" ? "tool_calls" : finish);
         }
 
-        sealed class Blk { public string Type = "", Id = "", Name = ""; public StringBuilder Text = new(), Thinking = new(), Sig = new(), Json = new(); public string Data; }
+        sealed class ContentBlock { public string Type = "", Id = "", Name = ""; public StringBuilder Text = new(), Thinking = new(), Sig = new(), Json = new(); public string Data; }
     }
 }

@@ -84,7 +84,7 @@ public sealed class McpTests : IDisposable
 
         // A server that died is started again by the next call.
         var conn = Mcp.Get("fs")!;
-        var transport = typeof(McpConnection).GetField("_t", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(conn)!;
+        var transport = typeof(McpConnection).GetField("_transport", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(conn)!;
         var proc = (Process)transport.GetType().GetField("_p", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(transport)!;
         proc.Kill(true);
         var closed = transport.GetType().GetProperty("Closed")!;
