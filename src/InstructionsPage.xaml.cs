@@ -137,7 +137,7 @@ public partial class InstructionsPage : UserControl
         bool global = TabGlobal.IsChecked == true;
         GlobalPane.Visibility = global ? Visibility.Visible : Visibility.Collapsed;
         ProjectPane.Visibility = global ? Visibility.Collapsed : Visibility.Visible;
-        Anim.Enter(global ? (FrameworkElement)GlobalPane : ProjectPane, 6, 200);
+        Anim.Enter(global ? GlobalPane : ProjectPane, 6, 200);
     }
 
     private void Text_Changed(object sender, TextChangedEventArgs e)

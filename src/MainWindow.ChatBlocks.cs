@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         if (images != null && images.Count > 0)
         {
             var strip = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 0, 0, 6) };
-            foreach (var (bytes, name) in images)
+            foreach (var (bytes, mime) in images)
             {
                 BitmapSource thumb;
                 // An image that fails to decode is dropped from the strip; the remaining images
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
                     BorderThickness = new Thickness(1),
                     ToolTip = "Abrir imagem",
                 };
-                tile.MouseLeftButtonUp += (_, _) => ImageUtil.OpenExternally(bytes, name);
+                tile.MouseLeftButtonUp += (_, _) => ImageUtil.OpenExternally(bytes, mime);
                 strip.Children.Add(tile);
             }
             wrap.Children.Add(strip);

@@ -369,7 +369,7 @@ public partial class MainWindow
             : "Escolher modelo (Ctrl+K)";
         EffortText.Text = Commands.EffortNames.GetValueOrDefault(s.Effort, "Padrão");
         // An unknown effort yields the default tuple, so bars is 0 and the plain glyph is drawn.
-        int bars = EffortInfo.FirstOrDefault(x => x.Item1 == s.Effort).Item4;
+        int bars = EffortInfo.FirstOrDefault(x => x.Id == s.Effort).Bars;
         EffortIcon.Content = EffortBars(bars, bars == 0 ? null : Res("Accent"), 0.75);
         ModeText.Text = Commands.ModeNames.GetValueOrDefault(s.Mode, "Automático");
         ModeIcon.Text = ModeGlyph(s.Mode);
@@ -393,7 +393,7 @@ public partial class MainWindow
         // Runs at Loaded priority so FitFolderPath measures the chip after it has laid out its new
         // text.
         Dispatcher.BeginInvoke(new Action(FitFolderPath), System.Windows.Threading.DispatcherPriority.Loaded);
-        bool any = System.Linq.Enumerable.Any(Providers.ConfiguredIds());
+        bool any = Providers.ConfiguredIds().Any();
         ConnectCta.Visibility = any ? Visibility.Collapsed : Visibility.Visible;
         // Enquanto nada está conectado, o foco do app é conseguir uma chave.
         EmptyHint.Text = any ? "Use / para comandos, @ para anexar arquivos e ! para rodar direto no terminal."
@@ -444,8 +444,7 @@ public partial class MainWindow
         var m = new PopMenu(ModeChip, System.Windows.Controls.Primitives.PlacementMode.Top, 330, false).Header("Modo de permissão");
         foreach (var (id, name, desc) in ModeInfo)
         {
-            var mid = id;
-            m.Item(name, () => { Config.Settings.Mode = mid; Config.Save(); RefreshChips(); }, desc,
+            m.Item(name, () => { Config.Settings.Mode = id; Config.Save(); RefreshChips(); }, desc,
                 ModeGlyph(id), Config.Settings.Mode == id);
         }
         m.Show();
@@ -456,9 +455,8 @@ public partial class MainWindow
         var m = new PopMenu(EffortChip, System.Windows.Controls.Primitives.PlacementMode.Top, 320, false).Header("Esforço de raciocínio");
         foreach (var (id, name, desc, bars) in EffortInfo)
         {
-            var mid = id;
             bool on = Config.Settings.Effort == id;
-            m.Item(name, () => { Config.Settings.Effort = mid; Config.Save(); RefreshChips(); }, desc,
+            m.Item(name, () => { Config.Settings.Effort = id; Config.Save(); RefreshChips(); }, desc,
                 null, on,
                 EffortBars(bars, on ? Res("Accent") : Res("Text"), 1.0));
         }

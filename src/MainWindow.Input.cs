@@ -157,7 +157,7 @@ public partial class MainWindow : Window
     {
         if (Speech.AvailableProvider() == null)
         {
-            AddNote("Para usar o microfone, conecte a **Groq** (gratuita) ou a **OpenAI** em Provedores — a transcrição usa Whisper.");
+            AddNote(Speech.HowToEnable);
             return;
         }
         var rec = new MicRecorder();

@@ -364,8 +364,8 @@ public partial class MainWindow : Window
     {
         // Theme.Current must match an entry in Theme.All, or First throws.
         var bits = new List<string> { Theme.All.First(t => t.Id == Theme.Current).Name };
-        int ok = Providers.ConfiguredIds().Count();
-        bits.Add(ok == 1 ? "1 provedor" : ok == 0 ? "nenhum provedor" : $"{ok} provedores");
+        int providers = Providers.ConfiguredIds().Count();
+        bits.Add(providers == 1 ? "1 provedor" : providers == 0 ? "nenhum provedor" : $"{providers} provedores");
         var names = Mcp.Servers.Keys.ToList();
         int err = 0; bool busy = false;
         if (names.Count > 0)
@@ -378,9 +378,9 @@ public partial class MainWindow : Window
         SideSettingsText.Text = string.Join(" · ", bits);
         // The dot shows when there is no provider, an MCP error or a pending connection. It is red
         // only for errors, and the tooltip follows the same priority.
-        SideMcpDot.Visibility = ok == 0 || err > 0 || busy ? Visibility.Visible : Visibility.Collapsed;
+        SideMcpDot.Visibility = providers == 0 || err > 0 || busy ? Visibility.Visible : Visibility.Collapsed;
         SideMcpDot.Fill = err > 0 ? Res("Err") : Res("Warn");
-        SideMcpDot.ToolTip = ok == 0 ? "Nenhum provedor conectado: abra Configurações > Provedores"
+        SideMcpDot.ToolTip = providers == 0 ? "Nenhum provedor conectado: abra Configurações > Provedores"
                            : err > 0 ? $"{err} servidor(es) MCP com erro: abra Configurações > MCP"
                            : busy ? "Conectando servidores MCP…" : null;
     }

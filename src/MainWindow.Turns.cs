@@ -33,9 +33,8 @@ public partial class MainWindow
         if (recents.Count > 0)
         {
             menu.Separator().Header("Recentes");
-            foreach (var path in recents)
+            foreach (var p in recents)
             {
-                var p = path;
                 // Trailing separators are trimmed so "C:\proj\" yields "proj". A drive root yields
                 // an empty name, and the label falls back to the full path.
                 var name = Path.GetFileName(p.TrimEnd('\\', '/'));

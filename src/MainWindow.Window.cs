@@ -71,8 +71,8 @@ public partial class MainWindow : Window
         {
             // Progress<T> created on the UI thread posts its reports back to it, so
             // SetUpdateProgress can touch the controls.
-            var pct = new Progress<(long done, long total)>(p => SetUpdateProgress(p.done, p.total));
-            var setup = await Updater.DownloadAsync(upd, pct, _updateCts.Token);
+            var progress = new Progress<(long done, long total)>(p => SetUpdateProgress(p.done, p.total));
+            var setup = await Updater.DownloadAsync(upd, progress, _updateCts.Token);
             SetUpdateInstalling();
             await Task.Delay(1200); // deixa o "instalando…" aparecer antes de fechar
             Updater.RunInstaller(setup);

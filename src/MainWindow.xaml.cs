@@ -57,10 +57,9 @@ public partial class MainWindow
     Panel ActivityPanel(bool live)
     {
         if (_turn == null) return Chat;            // histórico carregado: cai no chat
-        var t = _turn;
         // A turn has at most one open group at a time. It is built on the first request and reused
         // until FinishGroup clears it, and the next request then starts a new group.
-        t.Group ??= NewGroup(live);
+        _turn.Group ??= NewGroup(live);
         return _turn.Group.Details;
     }
 
@@ -154,7 +153,7 @@ public partial class MainWindow
         "web_search" => "Pesquisando na web",
         "web_fetch" => "Abrindo",
         "todo_write" => "Organizando tarefas",
-        _ when Mcp.Resolve(name) is { } m => $"Usando {m.Item1} · {m.Item2}",
+        _ when Mcp.Resolve(name) is { } m => $"Usando {m.server} · {m.tool}",
         _ => name,
     };
 
@@ -223,7 +222,7 @@ public partial class MainWindow
         "edit_file" => "Editar arquivo", "list_dir" => "Listar pasta", "glob" => "Buscar arquivos",
         "grep" => "Buscar no código", "web_search" => "Pesquisar na web", "web_fetch" => "Abrir página",
         "todo_write" => "Tarefas",
-        _ when Mcp.Resolve(name) is { } m => $"{m.Item1} · {m.Item2}",
+        _ when Mcp.Resolve(name) is { } m => $"{m.server} · {m.tool}",
         _ when name.StartsWith("mcp__") => name[5..].Replace("__", " · "),
         _ => name,
     };
@@ -308,13 +307,12 @@ public partial class MainWindow
         // chegar na borda.
         outSv.PreviewMouseWheel += (_, e) =>
         {
-            // The names read backwards: atTop is true when the output can still scroll up, and
-            // atBot when it can still scroll down. Inside the output the wheel moves a third of
+            // Inside the output the wheel moves a third of
             // its delta. At the edge the full delta goes to ChatScroll. The event is always marked
             // handled, so the window's own scrolling never sees it.
-            var atTop = outSv.VerticalOffset > 0;
-            var atBot = outSv.VerticalOffset < outSv.ScrollableHeight;
-            if ((e.Delta > 0 && atTop) || (e.Delta < 0 && atBot))
+            var canScrollUp = outSv.VerticalOffset > 0;
+            var canScrollDown = outSv.VerticalOffset < outSv.ScrollableHeight;
+            if ((e.Delta > 0 && canScrollUp) || (e.Delta < 0 && canScrollDown))
             { outSv.ScrollToVerticalOffset(outSv.VerticalOffset - e.Delta / 3.0); e.Handled = true; }
             else { ChatScroll.ScrollToVerticalOffset(ChatScroll.VerticalOffset - e.Delta); e.Handled = true; }
         };

@@ -109,7 +109,7 @@ public partial class McpPage : UserControl
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Child = new TextBlock
                 {
-                    Text = "\uE703", FontFamily = (FontFamily)Application.Current.FindResource("Icons"),
+                    Text = "\uE703", FontFamily = Icons,
                     FontSize = 17, Foreground = Res("Muted"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
                 }
             });
@@ -466,10 +466,10 @@ public partial class McpPage : UserControl
     private void Remove_Click(object sender, RoutedEventArgs e)
     {
         if (_sel == null) return;
-        var keep = _sel;
-        if (MessageBox.Show(Window.GetWindow(this), $"Remover o servidor MCP “{keep}”?", "Remover servidor",
+        var name = _sel;
+        if (MessageBox.Show(Window.GetWindow(this), $"Remover o servidor MCP “{name}”?", "Remover servidor",
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-        Mcp.Remove(keep);
+        Mcp.Remove(name);
         _sel = null;
         BuildList();
         // Seleciona o primeiro servidor restante — nunca o item de placeholder da lista.

@@ -202,9 +202,9 @@ public partial class ProvidersPage : UserControl
         KeyBox.Password = ""; KeyPlain.Text = "";
         SetKeyVisible(false);
 
-        bool is_new = id == NewCustomKey;
-        ProviderDef? d = is_new ? null : Providers.GetDef(id);
-        bool custom = is_new || d!.Custom;
+        bool isNew = id == NewCustomKey;
+        ProviderDef? d = isNew ? null : Providers.GetDef(id);
+        bool custom = isNew || d!.Custom;
 
         CustomCard.Visibility = custom ? Visibility.Visible : Visibility.Collapsed;
         // The advanced section opens by default where the URL usually has to be set: for custom
@@ -213,7 +213,7 @@ public partial class ProvidersPage : UserControl
 
         ModelFilter.Text = "";
 
-        if (is_new)
+        if (isNew)
         {
             BigBadge.Content = new System.Windows.Controls.Border
             {
@@ -342,9 +342,6 @@ public partial class ProvidersPage : UserControl
                 Cursor = System.Windows.Input.Cursors.Hand,
                 ToolTip = m.Id,
             };
-            // The id is copied into a local for the click lambda below.
-            var mid = m.Id; // captura por valor
-
             // Hover: a borda realça; modelo atual ignora o hover (mantém a cor de destaque).
             chip.MouseEnter += (_, _) => { if (!current) chip.BorderBrush = Res("Line"); };
             chip.MouseLeave += (_, _) => { if (!current) chip.BorderBrush = Res("LineSoft"); };
@@ -354,10 +351,10 @@ public partial class ProvidersPage : UserControl
                 // Clicking a chip saves the default model and then rebuilds the chips, so the
                 // check mark moves to the chosen model.
                 Config.Settings.Provider = id;
-                Config.Settings.Model = mid;
+                Config.Settings.Model = m.Id;
                 Config.Save();
                 ShowModels(id);
-                ShowResult($"Modelo padrão: {Providers.GetDef(id).Name} / {mid}", true);
+                ShowResult($"Modelo padrão: {Providers.GetDef(id).Name} / {m.Id}", true);
                 Changed?.Invoke();
             };
             ModelChips.Children.Add(chip);

@@ -136,9 +136,7 @@ public partial class SettingsWindow : Window
 
             n.Button = new RadioButton { Style = (Style)FindResource("NavItem"), GroupName = "settingsNav", Content = lay, Tag = id };
             AutomationProperties.SetName(n.Button, title);
-            var pageId = id;
-            // A fresh copy per loop pass, so each handler navigates to its own page.
-            n.Button.Checked += (_, _) => { if (!_syncingNav) Navigate(pageId); };
+            n.Button.Checked += (_, _) => { if (!_syncingNav) Navigate(id); };
             _nav[id] = n;
             Nav.Children.Add(n.Button);
         }

@@ -12,7 +12,7 @@ public static class Anim
     public static readonly IEasingFunction EaseOut = new CubicEase { EasingMode = EasingMode.EaseOut };
     public static readonly IEasingFunction EaseIn = new CubicEase { EasingMode = EasingMode.EaseIn };
 
-    static DoubleAnimation A(double from, double to, int ms, IEasingFunction? ease = null) =>
+    static DoubleAnimation Tween(double from, double to, int ms, IEasingFunction? ease = null) =>
         new(from, to, TimeSpan.FromMilliseconds(ms)) { EasingFunction = ease ?? EaseOut };
 
     /// <summary>Sobe e aparece. dy = quantos pixels começa abaixo.</summary>
@@ -21,13 +21,13 @@ public static class Anim
         // Replaces any existing RenderTransform on the element.
         var t = new TranslateTransform(0, dy);
         el.RenderTransform = t;
-        el.BeginAnimation(UIElement.OpacityProperty, A(0, 1, ms));
-        t.BeginAnimation(TranslateTransform.YProperty, A(dy, 0, ms));
+        el.BeginAnimation(UIElement.OpacityProperty, Tween(0, 1, ms));
+        t.BeginAnimation(TranslateTransform.YProperty, Tween(dy, 0, ms));
     }
 
     public static void Fade(UIElement el, double to, int ms = 180, Action? done = null)
     {
-        var a = A(el.Opacity, to, ms);
+        var a = Tween(el.Opacity, to, ms);
         // Completed fires only if the animation runs to the end; a replaced animation never calls
         // done.
         if (done != null) a.Completed += (_, _) => done();
@@ -37,7 +37,7 @@ public static class Anim
     /// <summary>Como Fade, mas devolve o relógio: Completed pode ser assinado depois do início.</summary>
     public static AnimationClock FadeTo(UIElement el, double to, int ms)
     {
-        var clock = A(el.Opacity, to, ms).CreateClock();
+        var clock = Tween(el.Opacity, to, ms).CreateClock();
         el.ApplyAnimationClock(UIElement.OpacityProperty, clock);
         return clock;
     }
@@ -72,13 +72,13 @@ public static class Anim
         var tcs = new TaskCompletionSource();
         var ease = easeIn ? EaseIn : EaseOut;
 
-        var op = A(fromO, toO, ms, ease);
+        var op = Tween(fromO, toO, ms, ease);
         // TrySetResult, because Completed may fire more than once for a reused clock.
         op.Completed += (_, _) => tcs.TrySetResult();
         el.BeginAnimation(UIElement.OpacityProperty, op);
         // Scale animations are not awaited; they share the same duration and easing as opacity.
-        st.BeginAnimation(ScaleTransform.ScaleXProperty, A(fromS, toS, ms, ease));
-        st.BeginAnimation(ScaleTransform.ScaleYProperty, A(fromS, toS, ms, ease));
+        st.BeginAnimation(ScaleTransform.ScaleXProperty, Tween(fromS, toS, ms, ease));
+        st.BeginAnimation(ScaleTransform.ScaleYProperty, Tween(fromS, toS, ms, ease));
         // The Task never completes if another opacity animation replaces this one first.
         return tcs.Task;
     }
@@ -129,7 +129,7 @@ public static class Anim
             el.RenderTransform = rt;
             el.RenderTransformOrigin = new Point(.5, .5);
         }
-        rt.BeginAnimation(RotateTransform.AngleProperty, A(rt.Angle, to, ms));
+        rt.BeginAnimation(RotateTransform.AngleProperty, Tween(rt.Angle, to, ms));
     }
 
     /// <summary>Rodando indefinidamente (ícone de "carregando")</summary>

@@ -234,17 +234,17 @@ public static class ColorEmoji
         // Glifos do cluster, depois as ligaduras. Se sobrar mais de um glifo
         // visivel, tenta de novo sem os seletores de variacao e fica com a
         // versao que tiver menos glifos visiveis.
-        var cps = new List<ushort>();
+        var mapped = new List<ushort>();
         for (int p = 0; p < cluster.Length;)
         {
             int cp = CpAt(cluster, p);
-            if (f.Cmap.TryGetValue(cp, out ushort g)) cps.Add(g);
+            if (f.Cmap.TryGetValue(cp, out ushort g)) mapped.Add(g);
             p += Len(cp);
         }
-        List<ushort> glyphs = ApplyLigatures(f, cps);
+        List<ushort> glyphs = ApplyLigatures(f, mapped);
         if (VisibleCount(f, glyphs) > 1)
         {
-            List<ushort> stripped = ApplyLigatures(f, cps.Where(g => !f.Selectors.Contains(g)).ToList());
+            List<ushort> stripped = ApplyLigatures(f, mapped.Where(g => !f.Selectors.Contains(g)).ToList());
             if (VisibleCount(f, stripped) < VisibleCount(f, glyphs)) glyphs = stripped;
         }
         var visible = new List<ushort>();
@@ -311,7 +311,7 @@ public static class ColorEmoji
         for (int pass = 0; pass < 3; pass++)
         {
             bool changed = false;
-            var out2 = new List<ushort>(g.Count);
+            var next = new List<ushort>(g.Count);
             for (int i = 0; i < g.Count;)
             {
                 (ushort[] Tail, ushort Out)? hit = null;
@@ -328,17 +328,17 @@ public static class ColorEmoji
                 }
                 if (hit is { } h)
                 {
-                    out2.Add(h.Out);
+                    next.Add(h.Out);
                     i += 1 + h.Tail.Length;
                     changed = true;
                 }
                 else
                 {
-                    out2.Add(g[i]);
+                    next.Add(g[i]);
                     i++;
                 }
             }
-            g = out2;
+            g = next;
             if (!changed) break;
         }
         return g;
@@ -357,11 +357,11 @@ public static class ColorEmoji
             Dictionary<string, (long Off, long Len)> tables = ReadTables(s);
             if (!tables.TryGetValue("COLR", out var colr) || !tables.TryGetValue("CPAL", out var cpal)) return null;
 
-            byte[] ch = Read(s, colr.Off, 14);
-            int baseCount = U16(ch, 2);
-            int layerCount = U16(ch, 12);
-            long baseOff = U32(ch, 4);
-            long layerOff = U32(ch, 8);
+            byte[] colrHead = Read(s, colr.Off, 14);
+            int baseCount = U16(colrHead, 2);
+            int layerCount = U16(colrHead, 12);
+            long baseOff = U32(colrHead, 4);
+            long layerOff = U32(colrHead, 8);
             if (baseCount == 0 || layerCount == 0) return null;
             byte[] bt = Read(s, colr.Off + baseOff, baseCount * 6);
             for (int i = 0; i < baseCount; i++)
@@ -375,10 +375,10 @@ public static class ColorEmoji
                 f.LayerPal[i] = (ushort)U16(lt, i * 4 + 2);
             }
 
-            byte[] ch2 = Read(s, cpal.Off, 14);
-            int palEntries = U16(ch2, 2);
-            int numPal = U16(ch2, 12);
-            long colOff = U32(ch2, 8);
+            byte[] cpalHead = Read(s, cpal.Off, 14);
+            int palEntries = U16(cpalHead, 2);
+            int numPal = U16(cpalHead, 12);
+            long colOff = U32(cpalHead, 8);
             byte[] cols = Read(s, cpal.Off + colOff + numPal * 4L, palEntries * 4);
             f.Palette = new Color[palEntries];
             for (int i = 0; i < palEntries; i++)
@@ -461,20 +461,20 @@ public static class ColorEmoji
         int cov = sub + U16(g, sub + 2);
         List<ushort> firsts = Coverage(g, cov);
         int setCount = U16(g, sub + 4);
-        for (int si2 = 0; si2 < setCount && si2 < firsts.Count; si2++)
+        for (int setIdx = 0; setIdx < setCount && setIdx < firsts.Count; setIdx++)
         {
-            int set = sub + U16(g, sub + 6 + si2 * 2);
+            int set = sub + U16(g, sub + 6 + setIdx * 2);
             int ligs = U16(g, set);
-            for (int li2 = 0; li2 < ligs; li2++)
+            for (int ligIdx = 0; ligIdx < ligs; ligIdx++)
             {
-                int lig = set + U16(g, set + 2 + li2 * 2);
+                int lig = set + U16(g, set + 2 + ligIdx * 2);
                 ushort outg = (ushort)U16(g, lig);
                 int comps = U16(g, lig + 2);
                 if (comps < 1) continue;
                 var rest = new ushort[comps - 1];
                 for (int c = 0; c < rest.Length; c++) rest[c] = (ushort)U16(g, lig + 4 + c * 2);
-                if (!f.Ligs.TryGetValue(firsts[si2], out List<(ushort[] Tail, ushort Out)>? alts))
-                    f.Ligs[firsts[si2]] = alts = [];
+                if (!f.Ligs.TryGetValue(firsts[setIdx], out List<(ushort[] Tail, ushort Out)>? alts))
+                    f.Ligs[firsts[setIdx]] = alts = [];
                 alts.Add((rest, outg));
             }
         }

@@ -101,7 +101,7 @@ public static class ImageUtil
         BitmapEncoder enc = png ? new PngBitmapEncoder() : new JpegBitmapEncoder { QualityLevel = 86 };
         // JPEG has no alpha channel, so the pixels are flattened to 24-bit first; transparent
         // areas lose their transparency in the JPEG output.
-        var toEncode = png ? s : (BitmapSource)new FormatConvertedBitmap(s, PixelFormats.Bgr24, null, 0);
+        var toEncode = png ? s : new FormatConvertedBitmap(s, PixelFormats.Bgr24, null, 0);
         enc.Frames.Add(BitmapFrame.Create(toEncode));
         using var ms = new MemoryStream();
         enc.Save(ms);

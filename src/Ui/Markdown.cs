@@ -37,7 +37,7 @@ public static class Markdown
         ["dockerfile"] = "Dockerfile", ["ini"] = "INI", ["txt"] = "Texto", ["text"] = "Texto",
     };
 
-    private static readonly Regex Inline = new(
+    private static readonly Regex InlineRe = new(
         @"(`[^`\n]+`)" +                 // 1 code
         @"|(\*\*[^*\n]+?\*\*)" +         // 2 bold
         @"|(__[^_\n]+?__)" +             // 3 bold alt
@@ -329,15 +329,15 @@ public static class Markdown
                 grid.Children.Add(cell);
             }
         }
-        var tablex = new Border
+        var card = new Border
         {
             Background = TableBg, BorderBrush = TableLine, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12),
             Child = grid,
             HorizontalAlignment = auto ? HorizontalAlignment.Left : HorizontalAlignment.Stretch,
             SnapsToDevicePixels = true,
         };
-        RoundClip(tablex, 12);
-        return new BlockUIContainer(tablex) { Margin = new Thickness(0, 6, 0, 16) };
+        RoundClip(card, 12);
+        return new BlockUIContainer(card) { Margin = new Thickness(0, 6, 0, 16) };
     }
 
     /// <summary>Bloque de código con barra (lenguaje + copiar al portapapeles) y
@@ -483,7 +483,7 @@ public static class Markdown
     public static void AddInlines(InlineCollection inlines, string text)
     {
         int pos = 0;
-        foreach (Match m in Inline.Matches(text))
+        foreach (Match m in InlineRe.Matches(text))
         {
             // Text between matches goes through AddPlain so its newlines become LineBreaks.
             if (m.Index > pos) AddPlain(inlines, text[pos..m.Index]);

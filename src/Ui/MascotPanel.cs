@@ -112,7 +112,7 @@ public sealed class MascotPanel : Border
             MaxHeight = 120, MaxLength = 2000,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        AutomationPropertiesHelper(_input, "Mensagem para o Solsavik Ajuda");
+        SetAutomationName(_input, "Mensagem para o Solsavik Ajuda");
         _hint = new TextBlock
         {
             Text = "Pergunte sobre o Solsavik ou qualquer coisa…",
@@ -145,7 +145,7 @@ public sealed class MascotPanel : Border
         _input.KeyDown += (_, e) =>
         { if (e.Key == Key.Enter && Keyboard.Modifiers == ModifierKeys.None)
           { e.Handled = true; _ = Send(); } };
-        AutomationPropertiesHelper(send, "Enviar para o Solsavik Ajuda");
+        SetAutomationName(send, "Enviar para o Solsavik Ajuda");
         send.Click += (_, _) => _ = Send();
 
         var field = new Grid();
@@ -190,7 +190,7 @@ public sealed class MascotPanel : Border
         { if ((bool)e.NewValue) Dispatcher.BeginInvoke(() => _input.Focus()); };
     }
 
-    static void AutomationPropertiesHelper(DependencyObject o, string name) =>
+    static void SetAutomationName(DependencyObject o, string name) =>
         AutomationProperties.SetName(o, name);
 
     static ControlTemplate RoundTemplate()
@@ -214,7 +214,7 @@ public sealed class MascotPanel : Border
                              Content = glyph, FontFamily = Icons, FontSize = 11,
                              Width = 30, Height = 28, ToolTip = tip,
                              VerticalAlignment = VerticalAlignment.Center };
-        AutomationPropertiesHelper(b, tip);
+        SetAutomationName(b, tip);
         return b;
     }
 
